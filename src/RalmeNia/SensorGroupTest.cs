@@ -1,6 +1,5 @@
 using Microsoft.VisualStudio.TestTools.UnitTesting;
 using EvsaTia;
-using EvsaTia.Events;
 using static EvsaTia.EvsaTiaLib;
 
 namespace RalmeNia

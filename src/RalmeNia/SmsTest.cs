@@ -3,7 +3,6 @@ using System.Linq;
 
 using Microsoft.VisualStudio.TestTools.UnitTesting;
 using EvsaTia;
-using EvsaTia.Events;
 using static EvsaTia.EvsaTiaLib;
 
 namespace RalmeNia

@@ -588,6 +588,7 @@ namespace RalmeNia
 		}
 
 		[TestMethod]
+		[Ignore("must not be run: deletes stored geolocation records")]
 		public void testDeleteRecords()
 		{
 			Assert.IsTrue(false);	// just to recognize that this method must not be run

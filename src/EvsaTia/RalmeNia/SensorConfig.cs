@@ -506,6 +506,7 @@ namespace RalmeNia
         }
 
         [TestMethod]
+        [Ignore("GPS mode test disabled by its author")]
         public void sensorGpsMode()
         {
             Console.WriteLine("GPS mode test disabled");
@@ -567,6 +568,7 @@ namespace RalmeNia
         }
 
         [TestMethod]
+        [Ignore("IEEE1588 mode test disabled by its author")]
         public void sensorIeee1588Mode()
         {
             // demonstrates how to determine state of GPS in 1588 mode when set via attribute

@@ -4,6 +4,7 @@ namespace RalmeNia
     using System.Linq;
     using EvsaTia;
     using Microsoft.VisualStudio.TestTools.UnitTesting;
+    using static TestUtilities;
 
     [TestClass]
     public class ResourceTest : BaseTest
@@ -95,6 +96,7 @@ namespace RalmeNia
         // This test is disabled until we find a way to syncrhonize the activity 
         //   of the sensors.
         [TestMethod]
+        [Ignore("disabled by its author until the activity of the sensors can be synchronized")]
         public void TestSalResourceLockInteractions()
         {
             Console.WriteLine("TestSalResourceLockInteractions() test disabled");

@@ -1,4 +1,4 @@
-using EvsaTia.EvsaTiaLib;
+using static EvsaTia.EvsaTiaLib;
 using Microsoft.VisualStudio.TestTools.UnitTesting;
 using System;
 using System.ComponentModel.Design;
@@ -430,6 +430,7 @@ namespace RalmeNia
 		///A test for salStartSweep
 		///</summary>
 		[TestMethod()]
+		[Ignore("needs a person to pull the sensor's network cable, and closes the shared SMS handle")]
 		public void fftMeasureNetworkDisconnect()
 		{
 			err = salConnectSensor2(out sensorHandle, smsHandle, TestUtilities.sensorName1,applicationName);
@@ -1885,7 +1886,7 @@ namespace RalmeNia
 				geoSensorSetup[i].sensorName = sensors[i];
 			}
 
-			err = salMeasureLocation4(out locationHandle, smsHandle, ref parms, ref locateResultParms, callback, ref geoSensorSetup);
+			err = EvsaTia.EvsaTiaLib.salMeasureLocation4(out locationHandle, smsHandle, ref parms, ref locateResultParms, callback, ref geoSensorSetup);
 			Assert.AreEqual(SalError.SAL_ERR_NONE, err);
 
 			int waitTime = 60;

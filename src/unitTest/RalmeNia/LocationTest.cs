@@ -3,7 +3,7 @@ using System;
 using Microsoft.VisualStudio.TestTools.UnitTesting;
 using System.Diagnostics;                              // For StopWatch
 using EvsaTia;
-using EvsaTia.EvsaTiaLib;
+using static EvsaTia.EvsaTiaLib;
 
 namespace RalmeNia
 {

@@ -3,7 +3,7 @@ using System;
 using Microsoft.VisualStudio.TestTools.UnitTesting;
 using System.Diagnostics;                              // For StopWatch
 using EvsaTia;
-using EvsaTia.EvsaTiaLib;
+using static EvsaTia.EvsaTiaLib;
 using System.Threading;
 
 namespace RalmeNia
@@ -145,6 +145,10 @@ namespace RalmeNia
                 Assert.AreEqual(SalError.SAL_ERR_NONE, err);
                 smsHandle = IntPtr.Zero;
             }
+
+            // Leave the class's shared SMS handle open for the tests that follow
+            err = salOpenSms(out smsHandle, TestUtilities.smsHostname, 0, "");
+            Assert.AreEqual(SalError.SAL_ERR_NONE, err);
         }
 
         /**

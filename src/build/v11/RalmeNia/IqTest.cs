@@ -2,7 +2,7 @@ using System;
 using System.Runtime.InteropServices;
 using System.Threading;
 using Microsoft.VisualStudio.TestTools.UnitTesting;
-using EvsaTia.EvsaTiaLib;
+using static EvsaTia.EvsaTiaLib;
 
 namespace RalmeNia
 {
