@@ -49,8 +49,8 @@ enum { LOCK_NONE, LOCK_EXCLUSIVE };
 /* ---- the lab ---- */
 typedef struct {
     char name[64];
-    double minFreq, maxFreq, noise;
-    int fftMax, dma, preamp, gps;
+    double minFreq, maxFreq, noise, preampMax;   /* the preamp works up to preampMax, 0 for none */
+    int fftMax, dma, gps;
     uint32_t fifo;
 } Model;
 
@@ -90,7 +90,15 @@ static char smsAddressHost[256], smsAddressDirectory[256];
 static unsigned short smsAddressPort;
 static char smsException[512];
 
-static pthread_mutex_t salLock = PTHREAD_MUTEX_INITIALIZER;
+typedef struct { char name[64], id[64]; } Algorithm;
+static Algorithm algorithms[8];
+static unsigned numAlgorithms;
+
+typedef struct { char name[64]; double freq, bw, latitude, longitude, power; int pulse; } Emitter;
+static Emitter emitters[16];
+static unsigned numEmitters;
+
+static pthread_mutex_t salLock;     /* recursive: callbacks run under it and may call back in */
 static pthread_once_t labOnce = PTHREAD_ONCE_INIT;
 
 static double monotonicSeconds(void)
@@ -135,6 +143,10 @@ static double labNumber(const char *line, const char *key, double otherwise)
 
 static void loadLab(void)
 {
+    pthread_mutexattr_t attr;
+    pthread_mutexattr_init(&attr);
+    pthread_mutexattr_settype(&attr, PTHREAD_MUTEX_RECURSIVE);
+    pthread_mutex_init(&salLock, &attr);
     const char *path = getenv("EVSATIA_LAB");
     FILE *f = fopen(path ? path : SAL_LAB_FILE, "r");
     char line[512], word[16], name[64], value[64];
@@ -149,7 +161,7 @@ static void loadLab(void)
             m->fftMax = (int)labNumber(line, "fftmax", 16384);
             m->fifo = (uint32_t)labNumber(line, "fifo", 262144);
             m->dma = (int)labNumber(line, "dma", 1);
-            m->preamp = (int)labNumber(line, "preamp", 0);
+            m->preampMax = labNumber(line, "preampmax", 0);
             m->gps = (int)labNumber(line, "gps", 0);
             m->noise = labNumber(line, "noise", -110);
         } else if (!strcmp(word, "sms") && numSms < 4) {
@@ -159,6 +171,22 @@ static void loadLab(void)
                 smsAddressPort = (unsigned short)labNumber(line, "port", 0);
                 copyString(smsAddressDirectory, sizeof smsAddressDirectory, labValue(line, "directory", value, sizeof value));
             }
+        } else if (!strcmp(word, "algorithm") && numAlgorithms < 8) {
+            Algorithm *a = &algorithms[numAlgorithms++];
+            const char *rest = strstr(line, name) + strlen(name);
+            rest += strspn(rest, " \t");
+            copyString(a->id, sizeof a->id, name);
+            copyString(a->name, sizeof a->name, rest);
+            a->name[strcspn(a->name, "\r\n")] = 0;
+        } else if (!strcmp(word, "emitter") && numEmitters < 16) {
+            Emitter *e = &emitters[numEmitters++];
+            copyString(e->name, sizeof e->name, name);
+            e->freq = labNumber(line, "freq", 0);
+            e->bw = labNumber(line, "bw", 0);
+            e->latitude = labNumber(line, "lat", 0);
+            e->longitude = labNumber(line, "lon", 0);
+            e->power = labNumber(line, "power", 0);
+            e->pulse = (int)labNumber(line, "pulse", 0);
         } else if (!strcmp(word, "sensor") && numSensors < 32) {
             Sensor *s = &sensors[numSensors++];
             copyString(s->name, sizeof s->name, name);
@@ -549,7 +577,7 @@ EXPORT int salValidSensorHandle(void *sensorHandle)
 
 EXPORT int salGetServerVersion(void *sensorHandle, uint32_t *version)
 {
-    SensorHandle *c;
+    SensorHandle *c = NULL;
     lockLab();
     int err = sensorOf(sensorHandle, &c);
     *version = err ? 0 : c->sensor->serverMajor << 16 | c->sensor->serverMinor;
@@ -559,7 +587,7 @@ EXPORT int salGetServerVersion(void *sensorHandle, uint32_t *version)
 
 EXPORT int salSetService(void *sensorHandle, int service)
 {
-    SensorHandle *c;
+    SensorHandle *c = NULL;
     lockLab();
     int err = sensorOf(sensorHandle, &c);
     if (!err && (service < 0 || service > 2)) err = SAL_ERR_PARAMETER;
@@ -570,10 +598,1027 @@ EXPORT int salSetService(void *sensorHandle, int service)
 
 EXPORT int salGetSensorTime(void *sensorHandle, TimeInfo *time)
 {
-    SensorHandle *c;
+    SensorHandle *c = NULL;
     lockLab();
     int err = sensorOf(sensorHandle, &c);
     *time = sensorClock();
+    unlockLab();
+    return err;
+}
+
+/* ---- resources, tuner, antenna table ---- */
+EXPORT int salLockResource(void *sensorHandle, int resource)
+{
+    SensorHandle *c = NULL;
+    lockLab();
+    int err = sensorOf(sensorHandle, &c);
+    if (!err && (resource < 0 || resource >= NUM_RESOURCES)) err = SAL_ERR_PARAMETER;
+    if (!err) {
+        Sensor *s = c->sensor;
+        if (s->lockType[resource] == LOCK_EXCLUSIVE && s->lockSession[resource] != c->session) err = SAL_ERR_RESOURCE_IN_USE;
+        else {
+            s->lockType[resource] = LOCK_EXCLUSIVE;
+            s->lockSession[resource] = c->session;
+            s->lockCount[resource]++;
+        }
+    }
+    unlockLab();
+    return err;
+}
+
+EXPORT int salUnlockResource(void *sensorHandle, int resource)
+{
+    SensorHandle *c = NULL;
+    lockLab();
+    int err = sensorOf(sensorHandle, &c);
+    if (!err && (resource < 0 || resource >= NUM_RESOURCES)) err = SAL_ERR_PARAMETER;
+    if (!err) {
+        Sensor *s = c->sensor;
+        if (s->lockType[resource] != LOCK_EXCLUSIVE || s->lockSession[resource] != c->session) err = SAL_ERR_PARAMETER;
+        else if (--s->lockCount[resource] == 0) s->lockType[resource] = LOCK_NONE;
+    }
+    unlockLab();
+    return err;
+}
+
+EXPORT int salQueryResource(void *sensorHandle, int resource, LockInfo *info)
+{
+    SensorHandle *c = NULL;
+    lockLab();
+    int err = sensorOf(sensorHandle, &c);
+    memset(info, 0, sizeof *info);
+    if (!err && (resource < 0 || resource >= NUM_RESOURCES)) err = SAL_ERR_PARAMETER;
+    if (!err) {
+        info->type = c->sensor->lockType[resource];
+        info->sessionId = info->type == LOCK_EXCLUSIVE ? c->sensor->lockSession[resource] : 0;
+    }
+    unlockLab();
+    return err;
+}
+
+/* The tuner as the sensor sets it: the Auto antenna takes the antenna, attenuation and mixer level of
+ * the auto-antenna range holding the centre frequency, and the preamp where the model has one. */
+static TunerParms effectiveTuner(const Sensor *s, TunerParms t)
+{
+    if (t.antenna != ANT_AUTO) return t;
+    t.antenna = ANT_1;
+    for (unsigned i = 0; i < s->numAntenna; i++) {
+        const AntennaAuto *a = &s->antenna[i];
+        if (t.centerFrequency >= a->startFreq && t.centerFrequency <= a->stopFreq) {
+            t.antenna = a->antenna;
+            t.attenuation = a->attenuation;
+            t.mixerLevel = a->mixerLevel;
+            t.preamp = t.centerFrequency <= s->model->preampMax ? a->preamp : 0;
+            break;
+        }
+    }
+    return t;
+}
+
+EXPORT int salSetTuner(void *sensorHandle, const TunerParms *tuner)
+{
+    SensorHandle *c = NULL;
+    lockLab();
+    int err = sensorOf(sensorHandle, &c);
+    if (!err && (tuner->centerFrequency < 0 || tuner->sampleRate <= 0 || tuner->antenna < ANT_TESTSIGNAL || tuner->antenna > ANT_AUTO))
+        err = SAL_ERR_PARAMETER;
+    if (!err) c->sensor->tuner = effectiveTuner(c->sensor, *tuner);
+    unlockLab();
+    return err;
+}
+
+EXPORT int salGetTuner(void *sensorHandle, TunerParms *tuner)
+{
+    SensorHandle *c = NULL;
+    lockLab();
+    int err = sensorOf(sensorHandle, &c);
+    *tuner = c && !err ? c->sensor->tuner : (TunerParms){ 0 };
+    unlockLab();
+    return err;
+}
+
+EXPORT int salSetSensorAutoAntenna(void *sensorHandle, const AntennaAuto *table, uint32_t count)
+{
+    SensorHandle *c = NULL;
+    lockLab();
+    int err = sensorOf(sensorHandle, &c);
+    if (!err && count > sizeof c->sensor->antenna / sizeof c->sensor->antenna[0]) err = SAL_ERR_PARAMETER;
+    if (!err) {
+        memcpy(c->sensor->antenna, table, count * sizeof *table);
+        c->sensor->numAntenna = count;
+    }
+    unlockLab();
+    return err;
+}
+
+EXPORT int salGetSensorAutoAntenna(void *sensorHandle, AntennaAuto *table, uint32_t maxCount, uint32_t *count)
+{
+    SensorHandle *c = NULL;
+    lockLab();
+    int err = sensorOf(sensorHandle, &c);
+    *count = 0;
+    if (!err && maxCount < c->sensor->numAntenna) err = SAL_ERR_BUFFER_TOO_SMALL;
+    if (!err) {
+        memcpy(table, c->sensor->antenna, c->sensor->numAntenna * sizeof *table);
+        *count = c->sensor->numAntenna;
+    }
+    unlockLab();
+    return err;
+}
+
+/* ---- capabilities and attributes ---- */
+EXPORT int salGetSensorCapabilities(void *sensorHandle, SensorCapabilities *cap)
+{
+    SensorHandle *c = NULL;
+    lockLab();
+    int err = sensorOf(sensorHandle, &c);
+    memset(cap, 0, sizeof *cap);
+    if (!err) {
+        const Model *m = c->sensor->model;
+        cap->minFrequency = m->minFreq;
+        cap->maxFrequency = m->maxFreq;
+        cap->fftMaxBlocksize = m->fftMax;
+        cap->rfFifoBytes = m->fifo;
+        cap->hasDmaHardware = m->dma;
+    }
+    unlockLab();
+    return err;
+}
+
+enum { T_DOUBLE, T_FLOAT, T_INT32, T_UINT32, T_UINT64, T_STRING };
+/* the type of each attribute, as EvsaTiaLib.SensorAttributeTypes lists them */
+static const int attributeTypes[] = {
+    T_STRING, T_STRING, T_DOUBLE, T_DOUBLE, T_DOUBLE, T_INT32, T_UINT32, T_STRING, T_STRING, T_STRING,
+    T_DOUBLE, T_DOUBLE, T_DOUBLE, T_DOUBLE, T_DOUBLE, T_DOUBLE, T_DOUBLE, T_INT32, T_INT32, T_UINT64,
+    T_INT32, T_INT32, T_INT32, T_INT32, T_INT32, T_DOUBLE, T_DOUBLE, T_DOUBLE, T_DOUBLE, T_FLOAT,
+    T_FLOAT, T_INT32, T_UINT32, T_UINT32, T_UINT32, T_DOUBLE, T_DOUBLE, T_INT32, T_INT32, T_STRING,
+    T_UINT64, T_UINT32, T_UINT32, T_DOUBLE, T_INT32, T_UINT32, T_STRING, T_DOUBLE, T_DOUBLE, T_DOUBLE,
+    T_DOUBLE, T_UINT32, T_UINT64, T_UINT64, T_INT32, T_UINT32, T_INT32, T_FLOAT, T_INT32, T_UINT32,
+    T_DOUBLE, T_DOUBLE, T_UINT32, T_DOUBLE, T_INT32, T_UINT32, T_STRING
+};
+#define NUM_ATTRIBUTES ((int)(sizeof attributeTypes / sizeof attributeTypes[0]))
+enum {
+    A_TIME_SYNC_MODE = 20, A_IEEE1588_STATE, A_IEEE1588_DOMAIN, A_IEEE1588_PRIORITY1, A_IEEE1588_PRIORITY2,
+    A_SENSOR_VARIANCE, A_SENSOR_OFFSET, A_VARIANCE_ALARM_THRESHOLD, A_OFFSET_ALARM_THRESHOLD, A_CPU_ALARM_THRESHOLD
+};
+
+static double boardTemperature(const Sensor *s, int board)
+{
+    return 38.0 + 6.0 * board + 1.5 * sin((monotonicSeconds() - s->startedAt) / 120.0);
+}
+
+static int ieee1588State(const Sensor *s)
+{
+    if (s->timeSyncMode == 2) return s->ieeePriority1 < 128 ? 6 : 9;    /* master, slave */
+    if (s->timeSyncMode == 4) return s->ieeePriority1 < 128 ? 6 : 7;    /* master, passive */
+    return -1;
+}
+
+static unsigned openMeasurements(const SensorHandle *c)
+{
+    unsigned n = 0;
+    for (unsigned i = 0; i < sizeof handles / sizeof handles[0]; i++)
+        if (handles[i] && handles[i]->owner == &c->h) n++;
+    return n;
+}
+
+/* Reads an attribute of the sensor into a double (numbers) or a string. */
+static void readAttribute(const SensorHandle *c, int a, double *v, char *str, size_t size)
+{
+    const Sensor *s = c->sensor;
+    TimeInfo now = sensorClock();
+    unsigned locks = 0, sessions = 0;
+    for (int r = 0; r < NUM_RESOURCES; r++) locks += s->lockType[r] == LOCK_EXCLUSIVE;
+    for (unsigned i = 0; i < sizeof handles / sizeof handles[0]; i++)
+        sessions += handles[i] && handles[i]->type == H_SENSOR && ((SensorHandle *)handles[i])->sensor == s;
+    *v = 0;
+    switch (a) {
+    case 0: copyString(str, size, s->name); break;
+    case 1: copyString(str, size, s->host); break;
+    case 2: *v = s->model->minFreq; break;
+    case 3: *v = s->model->maxFreq; break;
+    case 4: case 63: *v = 28e6; break;
+    case 5: *v = s->model->fftMax; break;
+    case 6: *v = s->model->fifo; break;
+    case 7: copyString(str, size, s->model->name); break;
+    case 8: snprintf(str, size, "SN-%s", s->name); break;
+    case 9: copyString(str, size, s->ip); break;
+    case 10: *v = s->location.latitude; break;
+    case 11: *v = s->location.longitude; break;
+    case 12: *v = s->location.elevation; break;
+    case 13: *v = s->tuner.centerFrequency; break;
+    case 14: *v = s->tuner.sampleRate; break;
+    case 15: *v = s->tuner.attenuation; break;
+    case 16: *v = s->tuner.mixerLevel; break;
+    case 17: *v = s->tuner.antenna; break;
+    case 18: *v = s->tuner.preamp; break;
+    case 19: *v = floor(monotonicSeconds() - s->startedAt); break;
+    case A_TIME_SYNC_MODE: *v = s->timeSyncMode; break;
+    case A_IEEE1588_STATE: *v = ieee1588State(s); break;
+    case A_IEEE1588_DOMAIN: *v = s->ieeeDomain; break;
+    case A_IEEE1588_PRIORITY1: *v = s->ieeePriority1; break;
+    case A_IEEE1588_PRIORITY2: *v = s->ieeePriority2; break;
+    case A_SENSOR_VARIANCE: *v = measuredVariance(s); break;
+    case A_SENSOR_OFFSET: *v = measuredOffset(s); break;
+    case A_VARIANCE_ALARM_THRESHOLD: *v = s->varianceThreshold; break;
+    case A_OFFSET_ALARM_THRESHOLD: *v = s->offsetThreshold; break;
+    case A_CPU_ALARM_THRESHOLD: *v = s->cpuThreshold; break;
+    case 30: *v = cpuLoad(s); break;
+    case 31: *v = timeSyncAlarms(s); break;
+    case 32: *v = sessions; break;
+    case 33: *v = openMeasurements(c); break;
+    case 34: *v = s->numAntenna; break;
+    case 35: case 36: *v = boardTemperature(s, a - 35); break;
+    case 37: *v = s->model->gps; break;
+    case 38: *v = s->model->preampMax > 0; break;
+    case 39: snprintf(str, size, "%u.%u", s->serverMajor, s->serverMinor); break;
+    case 40: *v = (double)now.sec * 1e9 + now.nsec; break;
+    case 41: *v = now.sec; break;
+    case 42: *v = now.nsec; break;
+    case 43: *v = s->model->noise; break;
+    case 44: *v = c->service; break;
+    case 45: *v = s->serverMajor << 16 | s->serverMinor; break;
+    case 46: copyString(str, size, smsAddressHost); break;
+    case 47: *v = s->location.x_offset; break;
+    case 48: *v = s->location.y_offset; break;
+    case 49: *v = s->location.z_offset; break;
+    case 50: *v = s->location.rotation; break;
+    case 51: *v = locks; break;
+    case 52: *v = (double)s->bytesSent; break;
+    case 53: *v = (double)s->blocksSent; break;
+    case 54: *v = s->errorMessagesEnabled; break;
+    case 55: *v = s->errorCount; break;
+    case 56: *v = s->forceFail; break;
+    case 57: *v = s->model->gps ? boardTemperature(s, 0) - 3.0 : 0; break;
+    case 58: *v = s->model->gps && monotonicSeconds() - s->startedAt > 10; break;
+    case 59: *v = s->reboots; break;
+    case 60: *v = 30.0; break;
+    case 61: *v = 70.0; break;
+    case 62: *v = 2; break;
+    case 64: *v = s->model->dma; break;
+    case 65: *v = s->model->fftMax; break;
+    case 66: {
+        unsigned b[4] = { 0 };
+        sscanf(s->ip, "%u.%u.%u.%u", &b[0], &b[1], &b[2], &b[3]);
+        snprintf(str, size, "00:30:d3:%02x:%02x:%02x", b[1] & 0xff, b[2] & 0xff, b[3] & 0xff);
+        break;
+    }
+    }
+}
+
+static const size_t attributeSizes[] = { 8, 4, 4, 4, 8, 0 };
+
+EXPORT int salGetSensorAttribute2(void *sensorHandle, int attribute, void *value, int size, int refresh)
+{
+    (void)refresh;
+    SensorHandle *c = NULL;
+    lockLab();
+    int err = sensorOf(sensorHandle, &c);
+    if (!err && (attribute < 0 || attribute >= NUM_ATTRIBUTES)) err = SAL_ERR_PARAMETER;
+    if (!err && (size_t)size < attributeSizes[attributeTypes[attribute]]) err = SAL_ERR_BUFFER_TOO_SMALL;
+    if (!err) {
+        double v;
+        char str[256] = "";
+        readAttribute(c, attribute, &v, str, sizeof str);
+        switch (attributeTypes[attribute]) {
+        case T_DOUBLE: memcpy(value, &v, 8); break;
+        case T_FLOAT: { float f = (float)v; memcpy(value, &f, 4); break; }
+        case T_INT32: { int32_t i = (int32_t)v; memcpy(value, &i, 4); break; }
+        case T_UINT32: { uint32_t u = (uint32_t)v; memcpy(value, &u, 4); break; }
+        case T_UINT64: { uint64_t u = (uint64_t)v; memcpy(value, &u, 8); break; }
+        default:
+            if (strlen(str) >= (size_t)size) err = SAL_ERR_BUFFER_TOO_SMALL;
+            else copyString(value, size, str);
+        }
+    }
+    unlockLab();
+    return err;
+}
+
+EXPORT int salSetSensorAttribute(void *sensorHandle, int attribute, const void *value, int size)
+{
+    SensorHandle *c = NULL;
+    lockLab();
+    int err = sensorOf(sensorHandle, &c);
+    if (!err && (attribute < 0 || attribute >= NUM_ATTRIBUTES)) err = SAL_ERR_PARAMETER;
+    if (!err && (size_t)size != attributeSizes[attributeTypes[attribute]]) err = SAL_ERR_PARAMETER;
+    if (!err) {
+        Sensor *s = c->sensor;
+        int32_t i;
+        memcpy(&i, value, 4);
+        switch (attribute) {
+        case A_TIME_SYNC_MODE:
+            if (i < 0 || i > 4) err = SAL_ERR_PARAMETER;
+            else s->timeSyncMode = i;
+            break;
+        case A_IEEE1588_DOMAIN: if (i < 0 || i > 255) err = SAL_ERR_PARAMETER; else s->ieeeDomain = i; break;
+        case A_IEEE1588_PRIORITY1: if (i < 0 || i > 255) err = SAL_ERR_PARAMETER; else s->ieeePriority1 = i; break;
+        case A_IEEE1588_PRIORITY2: if (i < 0 || i > 255) err = SAL_ERR_PARAMETER; else s->ieeePriority2 = i; break;
+        case A_VARIANCE_ALARM_THRESHOLD: memcpy(&s->varianceThreshold, value, 8); break;
+        case A_OFFSET_ALARM_THRESHOLD: memcpy(&s->offsetThreshold, value, 8); break;
+        case A_CPU_ALARM_THRESHOLD: memcpy(&s->cpuThreshold, value, 4); break;
+        default: err = SAL_ERR_PARAMETER;   /* read-only */
+        }
+    }
+    unlockLab();
+    return err;
+}
+
+EXPORT int salRegisterEventHandler(void *sensorHandle, EventCallback handler, void *workspace)
+{
+    SensorHandle *c = NULL;
+    lockLab();
+    int err = sensorOf(sensorHandle, &c);
+    if (!err) {
+        c->events = handler;
+        c->eventWorkspace = workspace;
+    }
+    unlockLab();
+    return err;
+}
+
+/* ---- diagnostics (src/EvsaTiaDiagLib.cs) ---- */
+enum { BIT_LAST = 8, BIT_FORCE_FAIL_ON = 1715004, BIT_FORCE_FAIL_OFF };
+static const char *bitNames[BIT_LAST] = { "ShortConfidence", "LongConfidence", "Beep", "Pci", "SdramShort", "SdramLong", "SignalPath", "LoUnlock" };
+enum { EVENT_BIT_RESULT = 1 };
+
+static void queueErrorMessage(Sensor *s, const char *text)
+{
+    if (!s->errorMessagesEnabled) return;
+    unsigned slot = (s->errorHead + s->errorCount) % 8;
+    copyString(s->errorQueue[slot], sizeof s->errorQueue[slot], text);
+    if (s->errorCount < 8) s->errorCount++;
+    else s->errorHead = (s->errorHead + 1) % 8;
+}
+
+typedef struct { SensorHandle *connection; int mask; } BitRun;
+
+/* Runs the built-in tests on the sensor's own thread and sends the result to the event handler. */
+static void *runBit(void *arg)
+{
+    BitRun run = *(BitRun *)arg;
+    free(arg);
+    int tests = 0;
+    for (int t = 0; t < BIT_LAST; t++) tests += (run.mask >> t) & 1;
+    usleep(50000 * tests);
+    lockLab();
+    if (lookup(run.connection, H_SENSOR)) {
+        Sensor *s = run.connection->sensor;
+        SensorEvent event = { EVENT_BIT_RESULT, 0, "" };
+        size_t used = 0;
+        for (int t = 0; t < BIT_LAST; t++) {
+            if (!((run.mask >> t) & 1)) continue;
+            int failed = s->forceFail;
+            if (failed) {
+                char text[128];
+                event.eventValue |= 1 << t;
+                snprintf(text, sizeof text, "BIT %s failed on %s", bitNames[t], s->name);
+                queueErrorMessage(s, text);
+            }
+            used += snprintf(event.message + used, sizeof event.message - used, "%s%s: %s", used ? ", " : "", bitNames[t], failed ? "fail" : "pass");
+            if (used >= sizeof event.message) used = sizeof event.message - 1;
+        }
+        if (run.connection->events) run.connection->events(&event, run.connection->eventWorkspace);
+    }
+    unlockLab();
+    return NULL;
+}
+
+EXPORT int salDiagBIT(void *sensorHandle, int mask)
+{
+    SensorHandle *c = NULL;
+    lockLab();
+    int err = sensorOf(sensorHandle, &c);
+    if (!err && mask == BIT_FORCE_FAIL_ON) c->sensor->forceFail = 1;
+    else if (!err && mask == BIT_FORCE_FAIL_OFF) c->sensor->forceFail = 0;
+    else if (!err && (mask <= 0 || mask >= 1 << BIT_LAST)) err = SAL_ERR_PARAMETER;
+    else if (!err) {
+        pthread_t thread;
+        BitRun *run = malloc(sizeof *run);
+        run->connection = c;
+        run->mask = mask;
+        pthread_create(&thread, NULL, runBit, run);
+        pthread_detach(thread);
+    }
+    unlockLab();
+    return err;
+}
+
+EXPORT int salDiagSetArbParm(void *sensorHandle, const char *name, const char *value)
+{
+    SensorHandle *c = NULL;
+    lockLab();
+    int err = sensorOf(sensorHandle, &c);
+    if (!err && !strcmp(name, "ERROR_MESSAGES_ENABLED")) c->sensor->errorMessagesEnabled = atoi(value) != 0;
+    else if (!err && !strcmp(name, "IEEE1588_DOMAIN")) c->sensor->ieeeDomain = atoi(value);
+    else if (!err) err = SAL_ERR_PARAMETER;
+    unlockLab();
+    return err;
+}
+
+EXPORT int salDiagGetNextErrorMessage(void *sensorHandle, char *text, int size)
+{
+    SensorHandle *c = NULL;
+    lockLab();
+    int err = sensorOf(sensorHandle, &c);
+    if (!err && c->sensor->errorCount == 0) err = SAL_ERR_NO_DATA_AVAILABLE;
+    if (!err && strlen(c->sensor->errorQueue[c->sensor->errorHead]) >= (size_t)size) err = SAL_ERR_BUFFER_TOO_SMALL;
+    if (!err) {
+        copyString(text, size, c->sensor->errorQueue[c->sensor->errorHead]);
+        c->sensor->errorHead = (c->sensor->errorHead + 1) % 8;
+        c->sensor->errorCount--;
+    }
+    unlockLab();
+    return err;
+}
+
+/* Answers a text attribute: an error for an attribute out of range or a buffer too small. */
+static int answerText(void *sensorHandle, int attribute, int last, char *raw, int size,
+                      void (*text)(const SensorHandle *, int, char *, size_t))
+{
+    SensorHandle *c = NULL;
+    char value[256] = "";
+    lockLab();
+    int err = sensorOf(sensorHandle, &c);
+    if (!err && (attribute < 0 || attribute >= last)) err = SAL_ERR_PARAMETER;
+    if (!err) text(c, attribute, value, sizeof value);
+    if (!err && strlen(value) >= (size_t)size) err = SAL_ERR_BUFFER_TOO_SMALL;
+    if (!err) copyString(raw, size, value);
+    unlockLab();
+    return err;
+}
+
+static void networkText(const SensorHandle *c, int a, char *v, size_t size)
+{
+    const Sensor *s = c->sensor;
+    double mac;
+    switch (a) {
+    case 0: copyString(v, size, s->host); break;
+    case 1: copyString(v, size, s->ip); break;
+    case 2: copyString(v, size, "255.0.0.0"); break;
+    case 3: case 4: copyString(v, size, "127.0.0.1"); break;
+    case 5: copyString(v, size, "0.0.0.0"); break;
+    case 6: copyString(v, size, "DHCP"); break;
+    default: readAttribute(c, 66, &mac, v, size);
+    }
+}
+
+EXPORT int salDiagNetworkInfo(void *sensorHandle, int attribute, char *raw, int size)
+{
+    return answerText(sensorHandle, attribute, 8, raw, size, networkText);
+}
+
+enum { HW_GPS_STATUS = 21, HW_GPS_STATUS_STRING, HW_IS_TIMESYNCED = 31, HW_LAST };
+static const char *hwComponents[] = { "", "ANALOG_RF", "DIGITAL_IF", "GPS_MODULE", "SDRAM", "CPU_MODULE", "RFP_MODULE" };
+
+static void hardwareText(const SensorHandle *c, int a, char *v, size_t size)
+{
+    const Sensor *s = c->sensor;
+    /* the component each attribute belongs to, and which of its fields it is */
+    static const int component[] = { 0, 0, 0, 0, 1, 1, 1, 1, 1, 2, 2, 2, 2, 2, 3, 3, 3, 3, 3, 4, 4, 0, 0, 5, 5, 5, 5, 6, 6, 6, 6, 0 };
+    static const int field[] = { 2, 0, 5, 6, 0, 1, 2, 3, 4, 0, 1, 2, 3, 4, 0, 1, 2, 3, 4, 0, 3, 7, 7, 0, 1, 2, 3, 0, 1, 2, 3, 8 };
+    const char *comp = hwComponents[component[a]];
+    switch (field[a]) {
+    case 0: snprintf(v, size, "%s%s%s", s->model->name, *comp ? "-" : "-MFG", comp); break;
+    case 1: snprintf(v, size, "A.%02u", s->serverMinor + component[a]); break;
+    case 2: snprintf(v, size, "%s%sSN-%s", comp, *comp ? "-" : "", s->name); break;
+    case 3: snprintf(v, size, "20%02u-%02u", 20 + component[a], 1 + s->serverMinor); break;
+    case 4: snprintf(v, size, "%u.%u.%u", s->serverMajor, s->serverMinor, component[a]); break;
+    case 5: snprintf(v, size, "%s%s", s->model->gps ? "GPS" : "", s->model->preampMax > 0 ? (s->model->gps ? ",PREAMP" : "PREAMP") : ""); break;
+    case 6: snprintf(v, size, "%s %u antennas", s->model->name, 2u); break;
+    case 7: snprintf(v, size, "%s", !s->model->gps ? "no GPS" : monotonicSeconds() - s->startedAt > 10 ? "locked, survey complete" : "surveying"); break;
+    default: snprintf(v, size, "%d", timeSyncAlarms(s) == 0);
+    }
+}
+
+typedef struct {
+    int operatingState, timingMode, timeSec;
+    double latitude, longitude, altitude, temperature;
+    int surveyComplete, receiverMode, decodingStatus, gpsAlarms;
+    double fpgaTimeError;
+    int timeSyncAlarms;
+} GpsStatus;
+
+EXPORT int salDiagHardwareInfo(void *sensorHandle, int attribute, void *raw, int size)
+{
+    if (attribute != HW_GPS_STATUS) return answerText(sensorHandle, attribute, HW_LAST, raw, size, hardwareText);
+    SensorHandle *c = NULL;
+    lockLab();
+    int err = sensorOf(sensorHandle, &c);
+    if (!err && !c->sensor->model->gps) err = SAL_ERR_NOT_FOUND;
+    if (!err && (size_t)size < sizeof(GpsStatus)) err = SAL_ERR_BUFFER_TOO_SMALL;
+    if (!err) {
+        const Sensor *s = c->sensor;
+        int surveyed = monotonicSeconds() - s->startedAt > 10;
+        GpsStatus g = { surveyed ? 1 : 0, s->timeSyncMode, (int)sensorClock().sec, s->location.latitude, s->location.longitude,
+                        s->location.elevation, boardTemperature(s, 0) - 3.0, surveyed, s->timeSyncMode == 1, 0,
+                        timeSyncAlarms(s) ? 1 : 0, measuredOffset(s), timeSyncAlarms(s) };
+        memcpy(raw, &g, sizeof g);
+    }
+    unlockLab();
+    return err;
+}
+
+static void softwareText(const SensorHandle *c, int a, char *v, size_t size)
+{
+    const Sensor *s = c->sensor;
+    static const char *parts[] = { "release", "build", "ramdisk", "jffs2", "cfg", "node", "dolphin", "minolib", "http", "linux", "fpga", "fpga dates", "fpga versions", "fpga crcs" };
+    if (a == 0) snprintf(v, size, "%u.%u", s->serverMajor, s->serverMinor);
+    else if (a == 1) snprintf(v, size, "%u", 1000 * s->serverMajor + 10 * s->serverMinor);
+    else if (a == 9) copyString(v, size, "Linux 2.6.33");
+    else snprintf(v, size, "%s %u.%u.%d", parts[a], s->serverMajor, s->serverMinor, a);
+}
+
+EXPORT int salDiagSoftwareInfo(void *sensorHandle, int attribute, char *raw, int size)
+{
+    return answerText(sensorHandle, attribute, 14, raw, size, softwareText);
+}
+
+static void calibrationText(const SensorHandle *c, int a, char *v, size_t size)
+{
+    static const char *kinds[] = { "RF", "IF shift", "frequency DAC" };
+    snprintf(v, size, "%s calibration of %s: %s, %u.%u", kinds[a], c->sensor->name, c->sensor->model->name, c->sensor->serverMajor, c->sensor->serverMinor);
+}
+
+EXPORT int salDiagCalibrationInfo(void *sensorHandle, int attribute, char *raw, int size)
+{
+    return answerText(sensorHandle, attribute, 3, raw, size, calibrationText);
+}
+
+EXPORT int salDiagTemperatureInfo(void *sensorHandle, int location, double *temperature)
+{
+    SensorHandle *c = NULL;
+    lockLab();
+    int err = sensorOf(sensorHandle, &c);
+    *temperature = 0;
+    if (!err && (location < 0 || location > 1)) err = SAL_ERR_PARAMETER;
+    if (!err) *temperature = boardTemperature(c->sensor, location);
+    unlockLab();
+    return err;
+}
+
+enum { CMD_GPS_RESET_FACTORY_STATIC, CMD_GPS_RESET_TO_FACTORY_MOBILE, CMD_GPS_RESET_TO_MOBILE, CMD_GPS_RESET_TO_STATIC,
+       CMD_GPS_PERFORM_SURVEY, CMD_TIME_SYNC_MODE_SET, CMD_NUM };
+
+EXPORT int salDiagSendCommand(void *sensorHandle, int command, int parameter)
+{
+    SensorHandle *c = NULL;
+    lockLab();
+    int err = sensorOf(sensorHandle, &c);
+    if (!err && (command < 0 || command >= CMD_NUM)) err = SAL_ERR_PARAMETER;
+    else if (!err && command == CMD_TIME_SYNC_MODE_SET) {
+        if (parameter < 0 || parameter > 4) err = SAL_ERR_PARAMETER;
+        else c->sensor->timeSyncMode = parameter;
+    } else if (!err && !c->sensor->model->gps) {
+        err = SAL_ERR_COMMAND_FAILED;
+    } else if (!err) {
+        c->sensor->startedAt = monotonicSeconds();   /* the GPS surveys again */
+    }
+    if (err && c) queueErrorMessage(c->sensor, "command rejected");
+    unlockLab();
+    return err;
+}
+
+/* ---- sensor groups ---- */
+EXPORT int salOpenSensorGroup2(void **groupHandle, void *smsHandle)
+{
+    lockLab();
+    *groupHandle = lookup(smsHandle, H_SMS) ? newHandle(H_GROUP, sizeof(ListHandle)) : NULL;
+    unlockLab();
+    return *groupHandle ? SAL_ERR_NONE : SAL_ERR_INVALID_HANDLE;
+}
+
+EXPORT int salSensorGroupAddSensor(void *groupHandle, const char *sensorName)
+{
+    int err = SAL_ERR_NONE;
+    lockLab();
+    ListHandle *g = (ListHandle *)lookup(groupHandle, H_GROUP);
+    Sensor *s = findSensor(sensorName, 1);
+    if (!g) err = SAL_ERR_INVALID_HANDLE;
+    else if (!s) err = SAL_ERR_NOT_FOUND;
+    else if (g->count == sizeof g->items / sizeof g->items[0]) err = SAL_ERR_PARAMETER;
+    else {
+        g->items[g->count] = s;
+        copyString(g->names[g->count++], 64, sensorName);
+    }
+    unlockLab();
+    return err;
+}
+
+EXPORT int salSensorGroupGetNumber(void *groupHandle, uint32_t *number)
+{
+    lockLab();
+    ListHandle *g = (ListHandle *)lookup(groupHandle, H_GROUP);
+    *number = g ? g->count : 0;
+    unlockLab();
+    return g ? SAL_ERR_NONE : SAL_ERR_INVALID_HANDLE;
+}
+
+EXPORT int salSensorGroupGetName(void *groupHandle, uint32_t index, char *name, int size)
+{
+    int err = SAL_ERR_NONE;
+    lockLab();
+    ListHandle *g = (ListHandle *)lookup(groupHandle, H_GROUP);
+    if (!g) err = SAL_ERR_INVALID_HANDLE;
+    else if (index >= g->count) err = SAL_ERR_PARAMETER;
+    else if (strlen(g->names[index]) >= (size_t)size) err = SAL_ERR_BUFFER_TOO_SMALL;
+    else copyString(name, size, g->names[index]);
+    unlockLab();
+    return err;
+}
+
+/* ---- location: WGS84 ---- */
+#define WGS84_A 6378137.0
+#define WGS84_E2 6.69437999014e-3
+#define DEG (M_PI / 180.0)
+
+static double meridianRadius(double latitude)
+{
+    double s = sin(latitude * DEG);
+    return WGS84_A * (1 - WGS84_E2) / pow(1 - WGS84_E2 * s * s, 1.5);
+}
+
+static double parallelRadius(double latitude)
+{
+    double s = sin(latitude * DEG);
+    return WGS84_A / sqrt(1 - WGS84_E2 * s * s) * cos(latitude * DEG);
+}
+
+EXPORT int salGetSensorLocation(void *sensorHandle, Location *location)
+{
+    SensorHandle *c = NULL;
+    lockLab();
+    int err = sensorOf(sensorHandle, &c);
+    *location = err ? (Location){ 0 } : c->sensor->location;
+    unlockLab();
+    return err;
+}
+
+EXPORT int salSetSensorLocation(void *sensorHandle, const Location *location)
+{
+    SensorHandle *c = NULL;
+    lockLab();
+    int err = sensorOf(sensorHandle, &c);
+    if (!err && (fabs(location->latitude) > 90 || fabs(location->longitude) > 180)) err = SAL_ERR_PARAMETER;
+    if (!err) c->sensor->location = *location;
+    unlockLab();
+    return err;
+}
+
+/* The north offset goes through the meridian radius at the origin's latitude, the east offset through
+ * the parallel's radius at the resulting latitude. */
+EXPORT int salGetAbsoluteLocation(const Location *location, Location *absolute)
+{
+    Location a = *location;
+    a.latitude = location->latitude + location->y_offset / meridianRadius(location->latitude) / DEG;
+    a.longitude = location->longitude + location->x_offset / parallelRadius(a.latitude) / DEG;
+    a.elevation = location->elevation + location->z_offset;
+    a.x_offset = a.y_offset = a.z_offset = 0;
+    *absolute = a;
+    return fabs(a.latitude) < 90 ? SAL_ERR_NONE : SAL_ERR_PARAMETER;
+}
+
+EXPORT int salComputeLocationOffset(const Location *origin, const Location *location, double *xOffset, double *yOffset)
+{
+    Location a, b;
+    int err = salGetAbsoluteLocation(origin, &a);
+    if (!err) err = salGetAbsoluteLocation(location, &b);
+    *yOffset = err ? 0 : (b.latitude - a.latitude) * DEG * meridianRadius(a.latitude);
+    *xOffset = err ? 0 : (b.longitude - a.longitude) * DEG * parallelRadius(b.latitude);
+    return err;
+}
+
+/* ---- the signal model: the level an emitter gives at a sensor ---- */
+static double distanceMeters(double lat1, double lon1, double lat2, double lon2)
+{
+    double north = (lat2 - lat1) * DEG * meridianRadius(lat1);
+    double east = (lon2 - lon1) * DEG * parallelRadius(lat2);
+    return sqrt(north * north + east * east);
+}
+
+/* Received power in dBm of the emitters inside [freq - span/2, freq + span/2] at a location; the noise
+ * floor of the model when none is there. A pulsed emitter is on in the first half of each second. */
+static double signalLevel(const Sensor *s, const Location *at, double freq, double span, double timeSeconds)
+{
+    double milliwatts = pow(10.0, s->model->noise / 10.0);
+    for (unsigned i = 0; i < numEmitters; i++) {
+        const Emitter *e = &emitters[i];
+        if (fabs(e->freq - freq) > (span + e->bw) / 2) continue;
+        if (e->pulse && fmod(timeSeconds, 1.0) >= 0.5) continue;
+        double d = fmax(distanceMeters(e->latitude, e->longitude, at->latitude, at->longitude), 1.0);
+        double pathLoss = 20 * log10(d) + 20 * log10(e->freq) - 147.55;
+        milliwatts += pow(10.0, (e->power - pathLoss) / 10.0);
+    }
+    return 10 * log10(milliwatts);
+}
+
+/* ---- geolocation through the SMS ---- */
+typedef struct { char name[64], id[64]; } GeolocationAlgorithm;
+typedef struct {
+    uint32_t numSensors; double frequency, bandwidth; int antenna; double attenuation; uint32_t numSamples;
+    int triggerType; double triggerLevel; uint32_t triggerTimeSecs, triggerTimeNSecs; double timeout;
+    int priority; double triggerHoldoff, triggerMinimumInterval;
+} LocateMeasParms2;
+typedef struct { uint32_t width, height; } LocateImage;
+typedef struct {
+    double north, south, east, west; LocateImage image; int outputTypes, dopplerComp; char algorithm[64];
+    void *userWorkspace; uint32_t numSensorsMax; void *excludeSensorGroup; double maxDopplerSpeed;
+    int trimTimeSeriesMode; uint32_t beginTimeSec, beginTimeNsec, endTimeSec, endTimeNsec;
+} LocateResultParms3;
+typedef struct {
+    double north, south, east, west, altitude; LocateImage image; int outputTypes, dopplerComp; char algorithm[64];
+    void *userWorkspace; uint32_t numSensorsMax; void *excludeSensorGroup; double maxDopplerSpeed;
+    int trimTimeSeriesMode; uint32_t beginTimeSec, beginTimeNsec, endTimeSec, endTimeNsec;
+} LocateResultParms4;
+typedef struct {
+    char sensorName[64]; double addAttenuation; int disableTrigger, antennaOverride; double addThreshold;
+    int useTriggerLevel; double triggerLevel;
+} GeoSensorSetup;
+typedef struct { int measurementId, numSensors, numValidSensors; double resultQuality, cepRadius; } LocateResult2;
+typedef struct { char triggerSource[64]; } TimeseriesInfo2;
+typedef struct { uint32_t measId; double frequency, span; uint32_t validCaptures, errorCaptures; char comment[128]; } HistoricMeasurementDescription;
+typedef int (*LocateCallback)(void *locationHandle, int err, void *userWorkspace);
+
+enum { TRIGGER_RELATIVE_TIME, TRIGGER_RELATIVE_LEVEL };
+#define MAX_GEO_SENSORS 16
+
+/* a stored measurement: what each sensor captured */
+typedef struct {
+    int id;
+    double frequency, span, noise[MAX_GEO_SENSORS], level[MAX_GEO_SENSORS];
+    Location at[MAX_GEO_SENSORS];
+    unsigned numSensors, numValid;
+    char names[MAX_GEO_SENSORS][64], triggerSource[64], comment[128];
+} GeoRecord;
+
+static GeoRecord *geoRecords[1024];
+static unsigned numGeoRecords;
+static int nextMeasurementId = 1;
+
+typedef struct { Handle h; int ready; LocateResult2 result; char triggerSource[64]; GeoRecord capture; } LocationHandle;
+
+typedef struct {
+    LocationHandle *location;
+    LocateCallback callback;
+    void *userWorkspace;
+    int measurementId;              /* recalculation of a stored measurement, or 0 for a new one */
+    LocateMeasParms2 parms;
+    GeoSensorSetup table[MAX_GEO_SENSORS];
+} GeoJob;
+
+static uint32_t geoRandom(uint32_t *state)
+{
+    *state = *state * 1664525u + 1013904223u;
+    return *state >> 8;
+}
+
+/* Locates the emitter from the captures: the centroid of the sensors weighted by amplitude; the result
+ * quality is the correlation of the levels with the path loss from that point, the CEP the weighted
+ * spread of the sensors around it. */
+static void locate(const GeoRecord *r, LocateResult2 *result)
+{
+    double w = 0, lat = 0, lon = 0, spread = 0;
+    for (unsigned i = 0; i < r->numSensors; i++) {
+        double a = pow(10.0, (r->level[i] - r->noise[i]) / 20.0);
+        w += a; lat += a * r->at[i].latitude; lon += a * r->at[i].longitude;
+    }
+    lat /= w; lon /= w;
+    double sx = 0, sy = 0, sxx = 0, syy = 0, sxy = 0;
+    for (unsigned i = 0; i < r->numSensors; i++) {
+        double d = fmax(distanceMeters(lat, lon, r->at[i].latitude, r->at[i].longitude), 1.0);
+        double x = -20 * log10(d), y = r->level[i];
+        double a = pow(10.0, (r->level[i] - r->noise[i]) / 20.0);
+        spread += a * d * d;
+        sx += x; sy += y; sxx += x * x; syy += y * y; sxy += x * y;
+    }
+    double n = r->numSensors;
+    double den = sqrt((n * sxx - sx * sx) * (n * syy - sy * sy));
+    result->measurementId = r->id;
+    result->numSensors = (int)r->numSensors;
+    result->numValidSensors = (int)r->numValid;
+    result->resultQuality = den > 0 ? fabs(n * sxy - sx * sy) / den : 0;
+    result->cepRadius = 0.59 * 2 * sqrt(spread / w);
+}
+
+static void *runGeo(void *arg)
+{
+    GeoJob *job = arg;
+    GeoRecord capture = { 0 };
+    int err = SAL_ERR_NONE;
+    double wait = job->measurementId ? 0.05 : job->parms.triggerType == TRIGGER_RELATIVE_TIME
+                  ? job->parms.triggerTimeSecs + job->parms.triggerTimeNSecs / 1e9 : 0.2;
+    usleep((useconds_t)(wait * 1e6));
+    lockLab();
+    if (job->measurementId) {
+        err = SAL_ERR_SMS_EXCEPTION;
+        for (unsigned i = 0; i < numGeoRecords; i++)
+            if (geoRecords[i]->id == job->measurementId) { capture = *geoRecords[i]; err = SAL_ERR_NONE; }
+        if (err) snprintf(smsException, sizeof smsException, "measurement %d is not stored", job->measurementId);
+    } else {
+        uint32_t seed = (uint32_t)nextMeasurementId * 2654435761u;
+        double now = sensorClock().sec;
+        capture.frequency = job->parms.frequency;
+        capture.span = job->parms.bandwidth;
+        capture.numSensors = job->parms.numSensors;
+        for (unsigned i = 0; i < capture.numSensors && !err; i++) {
+            const GeoSensorSetup *t = &job->table[i];
+            Sensor *s = findSensor(t->sensorName, 1);
+            if (!s || !sensorAnswers(s)) {
+                err = SAL_ERR_SMS_EXCEPTION;
+                snprintf(smsException, sizeof smsException, "sensor %s is not available", t->sensorName);
+                break;
+            }
+            copyString(capture.names[i], 64, t->sensorName);
+            salGetAbsoluteLocation(&s->location, &capture.at[i]);
+            capture.noise[i] = s->model->noise;
+            capture.level[i] = signalLevel(s, &capture.at[i], capture.frequency, capture.span, now)
+                               - t->addAttenuation + (geoRandom(&seed) % 1000) / 1000.0 - 0.5;
+            capture.numValid += capture.level[i] > capture.noise[i] + 10;
+            double threshold = (t->useTriggerLevel ? t->triggerLevel : capture.noise[i] + job->parms.triggerLevel) + t->addThreshold;
+            if (job->parms.triggerType == TRIGGER_RELATIVE_LEVEL && !capture.triggerSource[0] && !t->disableTrigger
+                && t->antennaOverride == 0 && capture.level[i] > threshold)
+                snprintf(capture.triggerSource, sizeof capture.triggerSource, "level trigger: %s", t->sensorName);
+        }
+        if (!err && job->parms.triggerType == TRIGGER_RELATIVE_TIME)
+            snprintf(capture.triggerSource, sizeof capture.triggerSource, "time trigger: %u s", job->parms.triggerTimeSecs);
+        if (!err && !capture.triggerSource[0]) {
+            err = SAL_ERR_SMS_EXCEPTION;
+            snprintf(smsException, sizeof smsException, "no sensor triggered within %.1f s", job->parms.timeout);
+        }
+        if (!err && numGeoRecords < sizeof geoRecords / sizeof geoRecords[0]) {
+            capture.id = nextMeasurementId++;
+            snprintf(capture.comment, sizeof capture.comment, "%u sensors at %.3f MHz", capture.numSensors, capture.frequency / 1e6);
+            geoRecords[numGeoRecords] = malloc(sizeof capture);
+            *geoRecords[numGeoRecords++] = capture;
+        }
+    }
+    if (lookup(job->location, H_LOCATION)) {
+        if (!err) {
+            job->location->capture = capture;
+            locate(&capture, &job->location->result);
+            job->location->ready = 1;
+        }
+        if (job->callback) job->callback(job->location, err, job->userWorkspace);
+    }
+    unlockLab();
+    free(job);
+    return NULL;
+}
+
+static int startGeo(void **locationHandle, void *smsHandle, GeoJob *job)
+{
+    pthread_t thread;
+    lockLab();
+    *locationHandle = NULL;
+    if (!lookup(smsHandle, H_SMS)) { unlockLab(); free(job); return SAL_ERR_INVALID_HANDLE; }
+    if (!job->measurementId && (job->parms.numSensors == 0 || job->parms.numSensors > MAX_GEO_SENSORS)) { unlockLab(); free(job); return SAL_ERR_PARAMETER; }
+    job->location = newHandle(H_LOCATION, sizeof(LocationHandle));
+    *locationHandle = job->location;
+    pthread_create(&thread, NULL, runGeo, job);
+    pthread_detach(thread);
+    unlockLab();
+    return SAL_ERR_NONE;
+}
+
+static int measureLocation(void **locationHandle, void *smsHandle, const LocateMeasParms2 *parms, void *userWorkspace,
+                           LocateCallback callback, const GeoSensorSetup *table)
+{
+    GeoJob *job = calloc(1, sizeof *job);
+    job->parms = *parms;
+    job->callback = callback;
+    job->userWorkspace = userWorkspace;
+    memcpy(job->table, table, sizeof(GeoSensorSetup) * (parms->numSensors <= MAX_GEO_SENSORS ? parms->numSensors : 0));
+    return startGeo(locationHandle, smsHandle, job);
+}
+
+EXPORT int salMeasureLocation3(void **locationHandle, void *smsHandle, const LocateMeasParms2 *parms, const LocateResultParms3 *resultParms,
+                               LocateCallback callback, const GeoSensorSetup *table)
+{
+    return measureLocation(locationHandle, smsHandle, parms, resultParms->userWorkspace, callback, table);
+}
+
+EXPORT int salMeasureLocation4(void **locationHandle, void *smsHandle, const LocateMeasParms2 *parms, const LocateResultParms4 *resultParms,
+                               LocateCallback callback, const GeoSensorSetup *table)
+{
+    return measureLocation(locationHandle, smsHandle, parms, resultParms->userWorkspace, callback, table);
+}
+
+static int recalculate(void **locationHandle, void *smsHandle, int measurementId, void *userWorkspace, LocateCallback callback)
+{
+    GeoJob *job = calloc(1, sizeof *job);
+    job->measurementId = measurementId;
+    job->callback = callback;
+    job->userWorkspace = userWorkspace;
+    return startGeo(locationHandle, smsHandle, job);
+}
+
+EXPORT int salRecalculateLocation3(void **locationHandle, void *smsHandle, int measurementId, const LocateResultParms3 *resultParms, LocateCallback callback)
+{
+    return recalculate(locationHandle, smsHandle, measurementId, resultParms->userWorkspace, callback);
+}
+
+EXPORT int salRecalculateLocation4(void **locationHandle, void *smsHandle, int measurementId, const LocateResultParms4 *resultParms, LocateCallback callback)
+{
+    return recalculate(locationHandle, smsHandle, measurementId, resultParms->userWorkspace, callback);
+}
+
+EXPORT int salGetLocationResult2(void *locationHandle, LocateResult2 *result)
+{
+    lockLab();
+    LocationHandle *l = (LocationHandle *)lookup(locationHandle, H_LOCATION);
+    int err = !l ? SAL_ERR_INVALID_HANDLE : !l->ready ? SAL_ERR_NO_DATA_AVAILABLE : SAL_ERR_NONE;
+    *result = err ? (LocateResult2){ 0 } : l->result;
+    unlockLab();
+    return err;
+}
+
+/* The time series of one sensor: interleaved IQ of its capture's level, in volts into 50 ohms. */
+EXPORT int salGetTimeseriesInfo2(void *locationHandle, uint32_t index, TimeseriesInfo2 *info, float *iq, uint32_t numFloats)
+{
+    lockLab();
+    LocationHandle *l = (LocationHandle *)lookup(locationHandle, H_LOCATION);
+    int err = !l ? SAL_ERR_INVALID_HANDLE : !l->ready ? SAL_ERR_NO_DATA_AVAILABLE : index >= l->capture.numSensors ? SAL_ERR_PARAMETER : SAL_ERR_NONE;
+    memset(info, 0, sizeof *info);
+    if (!err) {
+        copyString(info->triggerSource, sizeof info->triggerSource, l->capture.triggerSource);
+        double volts = sqrt(pow(10.0, l->capture.level[index] / 10.0) / 1000.0 * 50.0);
+        for (uint32_t i = 0; i + 1 < numFloats; i += 2) {
+            iq[i] = (float)(volts * cos(0.3 * i));
+            iq[i + 1] = (float)(volts * sin(0.3 * i));
+        }
+    }
+    unlockLab();
+    return err;
+}
+
+EXPORT int salGetAlgorithms(void *smsHandle, GeolocationAlgorithm *list, uint32_t maxCount, uint32_t *count)
+{
+    lockLab();
+    int err = lookup(smsHandle, H_SMS) ? SAL_ERR_NONE : SAL_ERR_INVALID_HANDLE;
+    if (!err && maxCount < numAlgorithms) err = SAL_ERR_BUFFER_TOO_SMALL;
+    *count = err ? 0 : numAlgorithms;
+    for (unsigned i = 0; i < *count; i++) {
+        copyString(list[i].name, sizeof list[i].name, algorithms[i].name);
+        copyString(list[i].id, sizeof list[i].id, algorithms[i].id);
+    }
+    unlockLab();
+    return err;
+}
+
+typedef struct { Handle h; unsigned count, next; HistoricMeasurementDescription items[256]; } HistoryHandle;
+
+EXPORT int salLocateHistoryOpen(void **listHandle, void *smsHandle, uint32_t numberToReturn, uint32_t offsetFromLatest,
+                                uint32_t *actualNumEntries, uint32_t *totalMeasurements, uint32_t *maxMeasurementId, uint32_t *minMeasurementId)
+{
+    lockLab();
+    *listHandle = NULL;
+    *actualNumEntries = *totalMeasurements = *maxMeasurementId = *minMeasurementId = 0;
+    if (!lookup(smsHandle, H_SMS)) { unlockLab(); return SAL_ERR_INVALID_HANDLE; }
+    HistoryHandle *h = newHandle(H_HISTORY, sizeof(HistoryHandle));
+    for (int i = (int)numGeoRecords - 1 - (int)offsetFromLatest; i >= 0 && h->count < numberToReturn && h->count < 256; i--) {
+        const GeoRecord *r = geoRecords[i];
+        HistoricMeasurementDescription *d = &h->items[h->count++];
+        d->measId = (uint32_t)r->id;
+        d->frequency = r->frequency;
+        d->span = r->span;
+        d->validCaptures = r->numValid;
+        d->errorCaptures = r->numSensors - r->numValid;
+        copyString(d->comment, sizeof d->comment, r->comment);
+    }
+    *listHandle = h;
+    *actualNumEntries = h->count;
+    *totalMeasurements = numGeoRecords;
+    if (numGeoRecords) {
+        *maxMeasurementId = (uint32_t)geoRecords[numGeoRecords - 1]->id;
+        *minMeasurementId = (uint32_t)geoRecords[0]->id;
+    }
+    unlockLab();
+    return SAL_ERR_NONE;
+}
+
+EXPORT int salLocateHistoryGetNext(void *listHandle, HistoricMeasurementDescription *description)
+{
+    lockLab();
+    HistoryHandle *h = (HistoryHandle *)lookup(listHandle, H_HISTORY);
+    int err = !h ? SAL_ERR_INVALID_HANDLE : h->next >= h->count ? SAL_ERR_NO_DATA_AVAILABLE : SAL_ERR_NONE;
+    memset(description, 0, sizeof *description);
+    if (!err) *description = h->items[h->next++];
+    unlockLab();
+    return err;
+}
+
+EXPORT int salDeleteLocationData(int measurementId)
+{
+    int err = SAL_ERR_NOT_FOUND;
+    lockLab();
+    for (unsigned i = 0; i < numGeoRecords; i++)
+        if (geoRecords[i]->id == measurementId) {
+            free(geoRecords[i]);
+            memmove(&geoRecords[i], &geoRecords[i + 1], (numGeoRecords - i - 1) * sizeof geoRecords[0]);
+            numGeoRecords--;
+            err = SAL_ERR_NONE;
+            break;
+        }
     unlockLab();
     return err;
 }
