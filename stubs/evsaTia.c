@@ -10,6 +10,7 @@
  */
 #include <math.h>
 #include <pthread.h>
+#include <stddef.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -221,15 +222,32 @@ static void loadLab(void)
     fclose(f);
 }
 
+static __thread int lockDepth;
+
 static void lockLab(void)
 {
     pthread_once(&labOnce, loadLab);
     pthread_mutex_lock(&salLock);
+    lockDepth++;
 }
 
 static void unlockLab(void)
 {
+    lockDepth--;
     pthread_mutex_unlock(&salLock);
+}
+
+/* Lets go of the salLock however deep this thread holds it, for waiting on another thread. */
+static int releaseLab(void)
+{
+    int depth = lockDepth;
+    while (lockDepth) unlockLab();
+    return depth;
+}
+
+static void retakeLab(int depth)
+{
+    while (depth--) lockLab();
 }
 
 static Sensor *findSensor(const char *nameOrHost, int attachedOnly)
@@ -322,16 +340,15 @@ static void releaseLocks(SensorHandle *c)
 }
 
 /* Closes a handle with the salLock held; the lock may be dropped and taken again by a destroy hook
- * that waits for a measurement's thread. A sensor connection closes its measurements first. */
+ * that waits for a measurement's thread. The handles it owns close with it: a sensor connection's
+ * measurements, a synchronized sweep's connections (after its destroy hook stopped their threads). */
 static void closeHandle(Handle *h)
 {
-    if (h->type == H_SENSOR) {
-        for (unsigned i = 0; i < sizeof handles / sizeof handles[0]; i++)
-            if (handles[i] && handles[i]->owner == h) closeHandle(handles[i]);
-        releaseLocks((SensorHandle *)h);
-    }
     dropHandle(h);
     if (h->destroy) h->destroy(h);
+    for (unsigned i = 0; i < sizeof handles / sizeof handles[0]; i++)
+        if (handles[i] && handles[i]->owner == h) closeHandle(handles[i]);
+    if (h->type == H_SENSOR) releaseLocks((SensorHandle *)h);
     free(h);
 }
 
@@ -1619,6 +1636,837 @@ EXPORT int salDeleteLocationData(int measurementId)
             err = SAL_ERR_NONE;
             break;
         }
+    unlockLab();
+    return err;
+}
+
+/* ---- FFT sweeps ---- */
+typedef struct {
+    uint32_t numSweeps, numSegments; int window; void *userWorkspace; int dataType; uint32_t syncSweepEnable;
+    double sweepInterval; uint32_t syncSweepSec, syncSweepNSec; int monitorMode;
+} SweepParms;
+typedef struct {
+    int antenna, preamp; uint32_t numFftPoints; int averageType; uint32_t numAverages, firstPoint, numPoints, repeatAverage;
+    double attenuation, centerFrequency, sampleRate, duration, mixerLevel;
+    int overlapType, dataType, noTunerChange; uint32_t noDataTransfer;
+} FrequencySegment;
+typedef struct {
+    void *sensorHandle, *measHandle, *userWorkspace;
+    uint32_t sequenceNumber, sweepIndex, segmentIndex, numPoints, numAverages;
+    double startFrequency, frequencyStep, averageDuration;
+    uint32_t timestampSec, timestampNSec; int errorNum; uint32_t sweepFlags, lastSegment;
+} SegmentData;
+typedef struct { uint32_t pacingPolicy; float maxBacklogSeconds; uint32_t maxBacklogMessages, maxBytesPerSec, maxBacklogBytes; } FlowControl;
+typedef struct {
+    FlowControl flowControlStatus;
+    uint32_t backlogBytes, discardBytes, backlogMessages, discardMessages, rxBytesPerSec, txBytesPerSec; float backlogSeconds;
+} BacklogStatus;
+typedef struct { double startFrequency, stopFrequency, rbw; } SweepComputationParms;
+typedef struct {
+    uint32_t numSegments, fftBlockSize; double fftBinSize, actualRbw; uint32_t numBinsReturned, numBinsReturnedLastSegment;
+    double centerFrequencyFirstSegment, centerFrequencyLastSegment;
+} SweepComputationResults;
+typedef struct { double minSegmentDurationClamp, minSweepDurationClamp, segmentPadTime, sweepStartDelay; } SyncSweepControl;
+typedef int (*SegmentCallback)(SegmentData *header, float *data);
+
+enum { AVERAGE_OFF, AVERAGE_RMS, AVERAGE_PEAK };
+enum { OVERLAP_ON, OVERLAP_OFF };
+enum { FLAG_LAST_SEGMENT = 0x1, FLAG_MISSING_DATA = 0x2, FLAG_OUT_OF_RANGE = 0x80, FLAG_CPU_ALARM = 0x20000 };
+enum { SWEEP_WAITING, SWEEP_RUNNING, SWEEP_DONE, SWEEP_STOPPED };
+#define NO_DATA_TRANSFER 0xffu      /* the low bits of noDataTransfer ask for no result; the others are segment options */
+#define MAX_SENSOR_RATE 28e6
+#define HANN_ENBW 1.5
+
+typedef struct Queued { struct Queued *next; SegmentData header; double queuedAt; float data[]; } Queued;
+
+typedef struct {
+    SensorHandle *connection;
+    void *measHandle, *userWorkspace;
+    SweepParms parms;
+    FrequencySegment *segments;
+    SegmentCallback callback;
+    FlowControl flow;
+    SyncSweepControl sync;
+    int isSync, status, stop, started;
+    uint64_t startNs;
+    double startedAt;
+    pthread_t thread;
+    uint32_t sequence;
+    Queued *head, *tail;
+    uint32_t queued, queuedBytes, discards, discardBytes;
+    uint64_t producedBytes, deliveredBytes;
+} Sweep;
+
+typedef struct { Handle h; Sweep sweep; } SweepHandle;
+typedef struct { Handle h; unsigned count; Sweep sweeps[16]; } SyncSweepHandle;
+
+static pthread_cond_t sweepWake = PTHREAD_COND_INITIALIZER;
+
+static uint64_t clockNs(void)
+{
+    TimeInfo t = sensorClock();
+    return (uint64_t)t.sec * 1000000000u + t.nsec;
+}
+
+/* Sleeps on the salLock (held once by this thread) until the sensor's clock reaches a time or the sweep stops. */
+static void waitUntil(const int *stop, uint64_t ns)
+{
+    while (!*stop && clockNs() < ns) {
+        struct timespec ts = { (time_t)(ns / 1000000000u), (long)(ns % 1000000000u) };
+        pthread_cond_timedwait(&sweepWake, &salLock, &ts);
+    }
+}
+
+static double segmentSeconds(const Sweep *w, const FrequencySegment *seg)
+{
+    double d = seg->duration;
+    if (d <= 0) {
+        double averages = seg->averageType == AVERAGE_OFF || seg->numAverages == 0 ? 1 : seg->numAverages;
+        d = seg->numFftPoints / seg->sampleRate * (seg->overlapType == OVERLAP_ON ? (averages + 1) / 2 : averages);
+    }
+    if (w->isSync) d = fmax(d, w->sync.minSegmentDurationClamp) + w->sync.segmentPadTime;
+    return d;
+}
+
+static void discardOldest(Sweep *w)
+{
+    Queued *q = w->head;
+    w->head = q->next;
+    if (!w->head) w->tail = NULL;
+    w->queued--;
+    w->queuedBytes -= q->header.numPoints * 4;
+    w->discards++;
+    w->discardBytes += q->header.numPoints * 4;
+    free(q);
+}
+
+/* Measures one segment: the tuner moves to it unless it keeps the tuner, and each point is the level of
+ * the signal model in its bin. The result goes to the callback, or waits in the queue within the backlog. */
+static void measureSegment(Sweep *w, uint32_t sweepIndex, uint32_t index, uint64_t at, double seconds, uint32_t *seed)
+{
+    Sensor *s = w->connection->sensor;
+    const FrequencySegment *seg = &w->segments[index];
+    TunerParms t = { seg->centerFrequency, seg->sampleRate, seg->attenuation, seg->mixerLevel, seg->antenna, seg->preamp };
+    if (!seg->noTunerChange) s->tuner = effectiveTuner(s, t);
+    double step = seg->sampleRate / seg->numFftPoints;
+    SegmentData h = { &w->connection->h, w->measHandle, w->userWorkspace, w->sequence++, sweepIndex, index, seg->numPoints,
+                      seg->numAverages, s->tuner.centerFrequency + ((double)seg->firstPoint - seg->numFftPoints / 2) * step, step,
+                      seconds, (uint32_t)(at / 1000000000u), (uint32_t)(at % 1000000000u), SAL_ERR_NONE, 0,
+                      index == w->parms.numSegments - 1 };
+    if (h.lastSegment) h.sweepFlags |= FLAG_LAST_SEGMENT;
+    if (h.startFrequency < s->model->minFreq || h.startFrequency + (seg->numPoints - 1.0) * step > s->model->maxFreq) h.sweepFlags |= FLAG_OUT_OF_RANGE;
+    if (cpuLoad(s) > s->cpuThreshold) h.sweepFlags |= FLAG_CPU_ALARM;
+    if (!sensorAnswers(s)) { h.sweepFlags |= FLAG_MISSING_DATA; h.errorNum = SAL_ERR_SENSOR_NOT_CONNECTED; h.numPoints = 0; }
+    Queued *q = malloc(sizeof *q + sizeof(float) * (h.numPoints ? h.numPoints : 1));
+    Location at2;
+    salGetAbsoluteLocation(&s->location, &at2);
+    for (uint32_t k = 0; k < h.numPoints; k++)
+        q->data[k] = (float)(signalLevel(s, &at2, h.startFrequency + k * step, step, h.timestampSec + h.timestampNSec / 1e9)
+                             + (geoRandom(seed) % 1000) / 1000.0 - 0.5);
+    w->producedBytes += h.numPoints * 4;
+    s->bytesSent += h.numPoints * 4;
+    s->blocksSent++;
+    if (w->callback) {
+        w->deliveredBytes += h.numPoints * 4;
+        w->callback(&h, q->data);
+        free(q);
+        return;
+    }
+    q->header = h;
+    q->next = NULL;
+    q->queuedAt = monotonicSeconds();
+    if (w->tail) w->tail->next = q; else w->head = q;
+    w->tail = q;
+    w->queued++;
+    w->queuedBytes += h.numPoints * 4;
+    while (w->queued && ((w->flow.maxBacklogMessages && w->queued > w->flow.maxBacklogMessages)
+                         || (w->flow.maxBacklogBytes && w->queuedBytes > w->flow.maxBacklogBytes)
+                         || (w->flow.maxBacklogSeconds > 0 && q->queuedAt - w->head->queuedAt > w->flow.maxBacklogSeconds)))
+        discardOldest(w);
+}
+
+static void *runSweep(void *arg)
+{
+    Sweep *w = arg;
+    uint32_t seed = (uint32_t)(uintptr_t)w;
+    lockLab();
+    uint64_t cursor = w->startNs;
+    waitUntil(&w->stop, cursor);
+    w->status = SWEEP_RUNNING;
+    w->startedAt = monotonicSeconds();
+    for (uint32_t sweep = 0; !w->stop && (w->parms.numSweeps == 0 || sweep < w->parms.numSweeps); sweep++) {
+        uint64_t sweepStart = cursor;
+        for (uint32_t i = 0; i < w->parms.numSegments && !w->stop; i++) {
+            double seconds = segmentSeconds(w, &w->segments[i]);
+            uint64_t at = cursor;
+            cursor += (uint64_t)llround(seconds * 1e9);
+            waitUntil(&w->stop, cursor);
+            while (!w->stop && w->flow.pacingPolicy && w->flow.maxBytesPerSec
+                   && w->deliveredBytes > w->flow.maxBytesPerSec * (monotonicSeconds() - w->startedAt))
+                waitUntil(&w->stop, clockNs() + 1000000);
+            if (!w->stop && !(w->segments[i].noDataTransfer & NO_DATA_TRANSFER)) measureSegment(w, sweep, i, at, seconds, &seed);
+        }
+        if (w->isSync) cursor = sweepStart + (uint64_t)llround(fmax((cursor - sweepStart) / 1e9, w->sync.minSweepDurationClamp) * 1e9);
+        cursor += (uint64_t)llround(w->parms.sweepInterval * 1e9);
+    }
+    w->status = w->stop ? SWEEP_STOPPED : SWEEP_DONE;
+    unlockLab();
+    return NULL;
+}
+
+static void startSweepThread(Sweep *w, uint64_t startNs)
+{
+    w->startNs = startNs;
+    w->started = 1;
+    pthread_create(&w->thread, NULL, runSweep, w);
+}
+
+/* Stops a sweep's thread; no callback comes after this returns. */
+static void stopSweep(Sweep *w)
+{
+    w->stop = 1;
+    pthread_cond_broadcast(&sweepWake);
+    if (w->started && !pthread_equal(w->thread, pthread_self())) {
+        int depth = releaseLab();
+        pthread_join(w->thread, NULL);
+        retakeLab(depth);
+    } else if (w->started) {
+        pthread_detach(w->thread);
+    }
+    while (w->head) discardOldest(w);
+    free(w->segments);
+}
+
+static void destroySweep(Handle *h)
+{
+    stopSweep(&((SweepHandle *)h)->sweep);
+}
+
+static int checkSegments(const SweepParms *parms, const FrequencySegment *segments)
+{
+    if (parms->numSegments == 0) return SAL_ERR_PARAMETER;
+    for (uint32_t i = 0; i < parms->numSegments; i++) {
+        const FrequencySegment *s = &segments[i];
+        if (s->numFftPoints < 2 || s->sampleRate <= 0 || s->firstPoint + s->numPoints > s->numFftPoints) return SAL_ERR_PARAMETER;
+    }
+    return SAL_ERR_NONE;
+}
+
+static void setupSweep(Sweep *w, SensorHandle *c, void *measHandle, const SweepParms *parms, const FrequencySegment *segments,
+                       SegmentCallback callback, void *userWorkspace)
+{
+    w->connection = c;
+    w->measHandle = measHandle;
+    w->userWorkspace = userWorkspace;
+    w->parms = *parms;
+    w->segments = malloc(sizeof *segments * parms->numSegments);
+    memcpy(w->segments, segments, sizeof *segments * parms->numSegments);
+    w->callback = callback;
+}
+
+EXPORT int salStartSweep2(void **measHandle, void *sensorHandle, const SweepParms *parms, const FrequencySegment *segments,
+                          const FlowControl *flowControl, SegmentCallback callback)
+{
+    SensorHandle *c = NULL;
+    lockLab();
+    *measHandle = NULL;
+    int err = sensorOf(sensorHandle, &c);
+    if (!err) err = checkSegments(parms, segments);
+    if (!err) {
+        SweepHandle *m = newHandle(H_SWEEP, sizeof(SweepHandle));
+        m->h.owner = &c->h;
+        m->h.destroy = destroySweep;
+        setupSweep(&m->sweep, c, m, parms, segments, callback, parms->userWorkspace);
+        if (flowControl) m->sweep.flow = *flowControl;
+        uint64_t start = parms->syncSweepEnable && parms->syncSweepSec ? (uint64_t)parms->syncSweepSec * 1000000000u + parms->syncSweepNSec : clockNs();
+        startSweepThread(&m->sweep, start);
+        *measHandle = m;
+    }
+    unlockLab();
+    return err;
+}
+
+EXPORT int salStartSweep(void **measHandle, void *sensorHandle, const SweepParms *parms, const FrequencySegment *segments, SegmentCallback callback)
+{
+    return salStartSweep2(measHandle, sensorHandle, parms, segments, NULL, callback);
+}
+
+EXPORT int salGetSegmentData(void *measHandle, SegmentData *header, float *data, uint32_t dataSize)
+{
+    lockLab();
+    SweepHandle *m = (SweepHandle *)lookup(measHandle, H_SWEEP);
+    int err = !m ? SAL_ERR_INVALID_HANDLE : !m->sweep.head ? SAL_ERR_NO_DATA_AVAILABLE : SAL_ERR_NONE;
+    memset(header, 0, sizeof *header);
+    if (!err) {
+        Sweep *w = &m->sweep;
+        Queued *q = w->head;
+        *header = q->header;
+        memcpy(data, q->data, sizeof(float) * (q->header.numPoints < dataSize ? q->header.numPoints : dataSize));
+        w->head = q->next;
+        if (!w->head) w->tail = NULL;
+        w->queued--;
+        w->queuedBytes -= q->header.numPoints * 4;
+        w->deliveredBytes += q->header.numPoints * 4;
+        free(q);
+    }
+    unlockLab();
+    return err;
+}
+
+EXPORT int salGetSweepBacklogStatus(void *measHandle, BacklogStatus *status)
+{
+    lockLab();
+    SweepHandle *m = (SweepHandle *)lookup(measHandle, H_SWEEP);
+    memset(status, 0, sizeof *status);
+    if (m) {
+        Sweep *w = &m->sweep;
+        double elapsed = fmax(monotonicSeconds() - w->startedAt, 1e-3);
+        status->flowControlStatus = w->flow;
+        status->backlogBytes = w->queuedBytes;
+        status->discardBytes = w->discardBytes;
+        status->backlogMessages = w->queued;
+        status->discardMessages = w->discards;
+        status->rxBytesPerSec = (uint32_t)(w->producedBytes / elapsed);
+        status->txBytesPerSec = (uint32_t)(w->deliveredBytes / elapsed);
+        status->backlogSeconds = w->head ? (float)(monotonicSeconds() - w->head->queuedAt) : 0;
+    }
+    unlockLab();
+    return m ? SAL_ERR_NONE : SAL_ERR_INVALID_HANDLE;
+}
+
+EXPORT int salGetSweepStatus2(void *measHandle, int sensorIndex, int *status, double *elapsedSeconds)
+{
+    lockLab();
+    Sweep *w = NULL;
+    SweepHandle *m = (SweepHandle *)lookup(measHandle, H_SWEEP);
+    SyncSweepHandle *y = (SyncSweepHandle *)lookup(measHandle, H_SYNCSWEEP);
+    if (m && sensorIndex == 0) w = &m->sweep;
+    if (y && sensorIndex >= 0 && (unsigned)sensorIndex < y->count) w = &y->sweeps[sensorIndex];
+    *status = w ? w->status : 0;
+    *elapsedSeconds = w && w->status != SWEEP_WAITING ? monotonicSeconds() - w->startedAt : 0;
+    unlockLab();
+    return w ? SAL_ERR_NONE : (m || y) ? SAL_ERR_PARAMETER : SAL_ERR_INVALID_HANDLE;
+}
+
+/* The segment table for a range and resolution bandwidth: the widest span (28 MHz halved as often as
+ * needed) and the smallest power-of-two FFT whose Hann bins give that RBW; each segment returns the
+ * middle 1/1.4 of its bins, the segments follow each other bin for bin from the start frequency, and
+ * the last returns only the bins that reach the stop frequency. */
+EXPORT int salComputeFftSegmentTableSize(const SweepComputationParms *c, SweepParms *parms, SweepComputationResults *r)
+{
+    memset(r, 0, sizeof *r);
+    if (c->rbw <= 0 || c->stopFrequency <= c->startFrequency) return SAL_ERR_PARAMETER;
+    double rate = MAX_SENSOR_RATE;
+    uint32_t n = 16, maxPoints = 16384;
+    while (HANN_ENBW * rate / n > c->rbw) {
+        if (n < maxPoints) n *= 2;
+        else if (rate > 1e3) { rate /= 2; n = 16; }
+        else return SAL_ERR_PARAMETER;
+    }
+    double bin = rate / n;
+    uint32_t returned = (uint32_t)(n / 1.4), first = (n - returned) / 2;
+    uint64_t total = (uint64_t)ceil((c->stopFrequency - c->startFrequency) / bin) + 1;
+    r->numSegments = (uint32_t)((total + returned - 1) / returned);
+    r->fftBlockSize = n;
+    r->fftBinSize = bin;
+    r->actualRbw = HANN_ENBW * bin;
+    r->numBinsReturned = returned;
+    r->numBinsReturnedLastSegment = (uint32_t)(total - (uint64_t)(r->numSegments - 1) * returned);
+    r->centerFrequencyFirstSegment = c->startFrequency + (n / 2.0 - first) * bin;
+    r->centerFrequencyLastSegment = r->centerFrequencyFirstSegment + (double)(r->numSegments - 1) * returned * bin;
+    parms->numSegments = r->numSegments;
+    return SAL_ERR_NONE;
+}
+
+EXPORT int salInitializeFftSegmentTable(const SweepComputationParms *c, SweepParms *parms, const FrequencySegment *defaults,
+                                        FrequencySegment *segments, uint32_t maxSegments, SweepComputationResults *r)
+{
+    int err = salComputeFftSegmentTableSize(c, parms, r);
+    if (!err && maxSegments < r->numSegments) err = SAL_ERR_BUFFER_TOO_SMALL;
+    for (uint32_t i = 0; !err && i < r->numSegments; i++) {
+        FrequencySegment *s = &segments[i];
+        *s = *defaults;
+        s->numFftPoints = r->fftBlockSize;
+        s->sampleRate = r->fftBinSize * r->fftBlockSize;
+        s->firstPoint = (r->fftBlockSize - r->numBinsReturned) / 2;
+        s->numPoints = i == r->numSegments - 1 ? r->numBinsReturnedLastSegment : r->numBinsReturned;
+        s->centerFrequency = r->centerFrequencyFirstSegment + (double)i * r->numBinsReturned * r->fftBinSize;
+    }
+    return err;
+}
+
+/* ---- synchronized sweeps over a sensor group ---- */
+static void destroySyncSweep(Handle *h)
+{
+    SyncSweepHandle *y = (SyncSweepHandle *)h;
+    for (unsigned i = 0; i < y->count; i++) stopSweep(&y->sweeps[i]);
+}
+
+EXPORT int salSyncSweepInit(void **measHandle, void *smsHandle, void *groupHandle, const SweepParms *parms, const FrequencySegment *segments,
+                            const SyncSweepControl *control, SegmentCallback callback, void *const *userWorkspaces)
+{
+    lockLab();
+    *measHandle = NULL;
+    ListHandle *g = (ListHandle *)lookup(groupHandle, H_GROUP);
+    int err = !lookup(smsHandle, H_SMS) || !g ? SAL_ERR_INVALID_HANDLE : g->count == 0 || g->count > 16 ? SAL_ERR_PARAMETER : checkSegments(parms, segments);
+    for (unsigned i = 0; !err && i < g->count; i++)
+        if (!sensorAnswers(g->items[i])) err = SAL_ERR_SENSOR_NOT_CONNECTED;
+    if (!err) {
+        SyncSweepHandle *y = newHandle(H_SYNCSWEEP, sizeof(SyncSweepHandle));
+        y->h.destroy = destroySyncSweep;
+        y->count = g->count;
+        for (unsigned i = 0; i < g->count; i++) {
+            SensorHandle *c = newHandle(H_SENSOR, sizeof(SensorHandle));
+            c->h.owner = &y->h;
+            c->sensor = g->items[i];
+            c->session = nextSession++;
+            setupSweep(&y->sweeps[i], c, y, parms, segments, callback, userWorkspaces ? userWorkspaces[i] : parms->userWorkspace);
+            y->sweeps[i].isSync = 1;
+            y->sweeps[i].sync = *control;
+        }
+        *measHandle = y;
+    }
+    unlockLab();
+    return err;
+}
+
+EXPORT int salSyncSweepGetNumSensors(void *measHandle, uint32_t *numSensors)
+{
+    lockLab();
+    SyncSweepHandle *y = (SyncSweepHandle *)lookup(measHandle, H_SYNCSWEEP);
+    *numSensors = y ? y->count : 0;
+    unlockLab();
+    return y ? SAL_ERR_NONE : SAL_ERR_INVALID_HANDLE;
+}
+
+EXPORT int salSyncSweepGetSensorNames(void *measHandle, char *names, uint32_t numNames)
+{
+    lockLab();
+    SyncSweepHandle *y = (SyncSweepHandle *)lookup(measHandle, H_SYNCSWEEP);
+    int err = !y ? SAL_ERR_INVALID_HANDLE : numNames < y->count ? SAL_ERR_BUFFER_TOO_SMALL : SAL_ERR_NONE;
+    for (unsigned i = 0; !err && i < y->count; i++) copyString(names + 64 * i, 64, y->sweeps[i].connection->sensor->name);
+    unlockLab();
+    return err;
+}
+
+EXPORT int salSyncSweepGetSensorHandles(void *measHandle, void **sensorHandles, uint32_t numHandles)
+{
+    lockLab();
+    SyncSweepHandle *y = (SyncSweepHandle *)lookup(measHandle, H_SYNCSWEEP);
+    int err = !y ? SAL_ERR_INVALID_HANDLE : numHandles < y->count ? SAL_ERR_BUFFER_TOO_SMALL : SAL_ERR_NONE;
+    for (unsigned i = 0; !err && i < y->count; i++) sensorHandles[i] = y->sweeps[i].connection;
+    unlockLab();
+    return err;
+}
+
+/* Starts every sensor's sweep at the same sensor time (now plus sweepStartDelay when none is given). */
+EXPORT int salSyncSweepStart(void *measHandle, uint32_t startSec, uint32_t startNSec)
+{
+    lockLab();
+    SyncSweepHandle *y = (SyncSweepHandle *)lookup(measHandle, H_SYNCSWEEP);
+    int err = !y ? SAL_ERR_INVALID_HANDLE : y->sweeps[0].started ? SAL_ERR_PARAMETER : SAL_ERR_NONE;
+    if (!err) {
+        uint64_t start = startSec ? (uint64_t)startSec * 1000000000u + startNSec
+                                  : clockNs() + (uint64_t)llround(y->sweeps[0].sync.sweepStartDelay * 1e9);
+        for (unsigned i = 0; i < y->count; i++) startSweepThread(&y->sweeps[i], start);
+    }
+    unlockLab();
+    return err;
+}
+
+/* ---- IQ time data ---- */
+typedef struct { double sampleRate, squelchLevel; int squelchState; } AudioParms;
+typedef struct { int ifMagTriggerEnabled, useLearnEnv, triggerSlope; float userTriggerLevel; double ifSearchTimeout, triggerHoldoff; } IfTrigParms;
+typedef struct {
+    void *userWorkspace; double centerFrequency, sampleRate; uint32_t triggerTimeSecs, triggerTimeNSecs, numTransferSamples;
+    uint64_t numSamples; int dataType, demodulation; AudioParms audioParms; IfTrigParms ifTrigParms; uint32_t reserved;
+    FlowControl flowControl;        /* salRequestTimeData3 only */
+} TimeDataParms;
+typedef struct {
+    void *sensorHandle, *measHandle, *userWorkspace; uint32_t sequenceNumber, numSamples; int dataType;
+    double scaleToVolts, centerFrequency, sampleRate; uint32_t timestampSeconds, timestampNSeconds;
+    int triggerSlope; uint32_t stateEventIndicator; int error;
+} TimeData;
+typedef int (*TimeDataCallback)(TimeData *header, void *data);
+
+enum { DATA_COMPLEX16, DATA_COMPLEX32, DATA_COMPLEX_FLOAT32, DATA_REAL_INT16 };
+enum { DEMOD_NONE, DEMOD_AM, DEMOD_FM };
+enum { SLOPE_RISING = 1, SLOPE_FALLING, SLOPE_EITHER };
+enum { STATE_LAST_BLOCK = 0x1, STATE_SAMPLE_LOSS = 0x2 };
+#define FULL_SCALE_VOLTS 1.0
+#define MAX_QUEUED_BLOCKS 64
+
+static unsigned bytesPerSample(int dataType)
+{
+    return dataType == DATA_COMPLEX16 ? 4 : dataType == DATA_REAL_INT16 ? 2 : 8;
+}
+
+static double noiseVolts(const Sensor *s)
+{
+    return sqrt(pow(10.0, s->model->noise / 10.0) / 1000.0 * 50.0);
+}
+
+/* One IQ sample, in volts, of the signal model at a centre frequency and span at a time (seconds):
+ * each emitter in the span is a tone at its offset, keyed by its pulse, over the noise floor. With the
+ * test-signal antenna the sensor's own calibrator tone stands 100 kHz above the centre. */
+static void iqSample(const Sensor *s, const Location *at, double cf, double span, int antenna, double t, uint32_t *seed, double *i, double *q)
+{
+    double n = noiseVolts(s) * 1.7320508;
+    *i = n * ((geoRandom(seed) % 20001) / 10000.0 - 1.0);
+    *q = n * ((geoRandom(seed) % 20001) / 10000.0 - 1.0);
+    if (antenna == ANT_TESTSIGNAL) {
+        *i += 0.01 * cos(2 * M_PI * 1e5 * fmod(t, 1.0));
+        *q += 0.01 * sin(2 * M_PI * 1e5 * fmod(t, 1.0));
+        return;
+    }
+    for (unsigned k = 0; k < numEmitters; k++) {
+        const Emitter *e = &emitters[k];
+        if (fabs(e->freq - cf) > (span + e->bw) / 2 || (e->pulse && fmod(t, 1.0) >= 0.5)) continue;
+        double d = fmax(distanceMeters(e->latitude, e->longitude, at->latitude, at->longitude), 1.0);
+        double volts = sqrt(2 * pow(10.0, (e->power - 20 * log10(d) - 20 * log10(e->freq) + 147.55) / 10.0) / 1000.0 * 50.0);
+        double phase = 2 * M_PI * fmod((e->freq - cf) * fmod(t, 1000.0), 1.0);
+        *i += volts * cos(phase);
+        *q += volts * sin(phase);
+    }
+}
+
+/* The level in dBm of the signal model at a time, as an IF magnitude trigger sees it (noise floor aside). */
+static double ifLevel(const Sensor *s, const Location *at, double cf, double span, double t)
+{
+    return signalLevel(s, at, cf, span, t);
+}
+
+/* The first edge after `from` (seconds) where the level crosses `level` with the slope asked for, within
+ * `limit` seconds; the signal model changes only on half seconds. Returns the edge time, or -1. */
+static double findEdge(const Sensor *s, const Location *at, double cf, double span, double from, double limit, double level, int slope, int *fired)
+{
+    for (double t = ceil(from * 2) / 2; t <= from + limit; t += 0.5) {
+        double before = ifLevel(s, at, cf, span, t - 1e-4), after = ifLevel(s, at, cf, span, t + 1e-4);
+        int rising = before < level && after >= level, falling = before >= level && after < level;
+        if ((rising && slope != SLOPE_FALLING) || (falling && slope != SLOPE_RISING)) {
+            *fired = rising ? SLOPE_RISING : SLOPE_FALLING;
+            return t;
+        }
+    }
+    return -1;
+}
+
+typedef struct QueuedBlock { struct QueuedBlock *next; TimeData header; unsigned char data[]; } QueuedBlock;
+
+typedef struct {
+    Handle h;
+    SensorHandle *connection;
+    TimeDataParms parms;
+    TimeDataCallback callback;
+    pthread_t thread;
+    int stop, lockedFft;
+    QueuedBlock *head, *tail;
+    unsigned queued;
+} TimeDataHandle;
+
+static void releaseFft(TimeDataHandle *m)
+{
+    Sensor *s = m->connection->sensor;
+    if (m->lockedFft && s->lockType[RES_FFT] == LOCK_EXCLUSIVE && s->lockSession[RES_FFT] == m->connection->session
+        && --s->lockCount[RES_FFT] == 0)
+        s->lockType[RES_FFT] = LOCK_NONE;
+    m->lockedFft = 0;
+}
+
+/* Fills one block: IQ in the data type asked for, or FM/AM audio that the sensor demodulates. */
+static double fillBlock(TimeDataHandle *m, const Location *at, uint64_t startNs, double rate, uint32_t n, void *out, uint32_t *seed)
+{
+    const TimeDataParms *p = &m->parms;
+    const Sensor *s = m->connection->sensor;
+    double scale = p->dataType == DATA_COMPLEX_FLOAT32 ? 1.0 : FULL_SCALE_VOLTS / (p->dataType == DATA_COMPLEX32 ? 2147483647.0 : 32767.0);
+    for (uint32_t k = 0; k < n; k++) {
+        double t = startNs / 1e9 + k / rate, i, q;
+        iqSample(s, at, p->centerFrequency, p->sampleRate, s->tuner.antenna, t, seed, &i, &q);
+        if (p->dataType == DATA_REAL_INT16) {
+            double i2, q2, a;
+            iqSample(s, at, p->centerFrequency, p->sampleRate, s->tuner.antenna, t + 1 / p->sampleRate, seed, &i2, &q2);
+            a = p->demodulation == DEMOD_AM ? (hypot(i, q) / FULL_SCALE_VOLTS) : atan2(i * q2 - q * i2, i * i2 + q * q2) / M_PI;
+            ((int16_t *)out)[k] = (int16_t)fmax(-32767, fmin(32767, a * 32767));
+        } else if (p->dataType == DATA_COMPLEX_FLOAT32) {
+            ((float *)out)[2 * k] = (float)i;
+            ((float *)out)[2 * k + 1] = (float)q;
+        } else if (p->dataType == DATA_COMPLEX32) {
+            ((int32_t *)out)[2 * k] = (int32_t)lrint(fmax(-2147483647.0, fmin(2147483647.0, i / scale)));
+            ((int32_t *)out)[2 * k + 1] = (int32_t)lrint(fmax(-2147483647.0, fmin(2147483647.0, q / scale)));
+        } else {
+            ((int16_t *)out)[2 * k] = (int16_t)lrint(fmax(-32767, fmin(32767, i / scale)));
+            ((int16_t *)out)[2 * k + 1] = (int16_t)lrint(fmax(-32767, fmin(32767, q / scale)));
+        }
+    }
+    return p->dataType == DATA_REAL_INT16 ? 1.0 / 32767 : scale;
+}
+
+static void deliverBlock(TimeDataHandle *m, TimeData *h, QueuedBlock *b)
+{
+    m->connection->sensor->bytesSent += (uint64_t)h->numSamples * bytesPerSample(h->dataType);
+    m->connection->sensor->blocksSent++;
+    if (m->callback) {
+        m->callback(h, b->data);
+        free(b);
+        return;
+    }
+    while (!m->stop && m->queued >= MAX_QUEUED_BLOCKS)       /* a slow poller holds the sensor back */
+        waitUntil(&m->stop, clockNs() + 5000000);
+    b->header = *h;
+    b->next = NULL;
+    if (m->tail) m->tail->next = b; else m->head = b;
+    m->tail = b;
+    m->queued++;
+}
+
+static void *runTimeData(void *arg)
+{
+    TimeDataHandle *m = arg;
+    const TimeDataParms *p = &m->parms;
+    Sensor *s = m->connection->sensor;
+    uint32_t seed = (uint32_t)(uintptr_t)m, sequence = 0;
+    int slope = 0, err = SAL_ERR_NONE;
+    lockLab();
+    Location at;
+    salGetAbsoluteLocation(&s->location, &at);
+    int demod = p->demodulation != DEMOD_NONE && p->dataType == DATA_REAL_INT16;
+    double rate = demod ? p->audioParms.sampleRate : p->sampleRate;
+    uint64_t start = p->triggerTimeSecs ? (uint64_t)p->triggerTimeSecs * 1000000000u + p->triggerTimeNSecs : clockNs();
+    if (p->ifTrigParms.ifMagTriggerEnabled) {
+        double now = clockNs() / 1e9, timeout = p->ifTrigParms.ifSearchTimeout;
+        double edge = findEdge(s, &at, p->centerFrequency, p->sampleRate, now, timeout > 0 ? timeout : 2.0,
+                               p->ifTrigParms.userTriggerLevel, p->ifTrigParms.triggerSlope, &slope);
+        if (edge < 0) {
+            /* no crossing: the sensor searches until the timeout, or without end for a timeout of 0 */
+            waitUntil(&m->stop, timeout > 0 ? (uint64_t)((now + timeout) * 1e9) : UINT64_MAX);
+            err = SAL_ERR_TIMEOUT;
+        } else {
+            start = (uint64_t)llround((edge + p->ifTrigParms.triggerHoldoff) * 1e9);
+        }
+    }
+    uint32_t transfer = p->numTransferSamples ? p->numTransferSamples : 4096;
+    for (uint64_t done = 0; !m->stop && (err || p->numSamples == 0 || done < p->numSamples); ) {
+        uint32_t n = err ? 0 : (uint32_t)(p->numSamples && p->numSamples - done < transfer ? p->numSamples - done : transfer);
+        uint64_t at0 = start + (uint64_t)llround(done * 1e9 / rate);
+        waitUntil(&m->stop, start + (uint64_t)llround((done + n) * 1e9 / rate));
+        if (m->stop) break;
+        QueuedBlock *b = malloc(sizeof *b + (size_t)n * bytesPerSample(p->dataType) + 1);
+        TimeData h = { &m->connection->h, m, p->userWorkspace, sequence++, n, p->dataType, 0, p->centerFrequency, rate,
+                       (uint32_t)(at0 / 1000000000u), (uint32_t)(at0 % 1000000000u), slope, 0, err };
+        h.scaleToVolts = fillBlock(m, &at, at0, rate, n, b->data, &seed);
+        done += n;
+        if (err || (p->numSamples && done >= p->numSamples)) h.stateEventIndicator |= STATE_LAST_BLOCK;
+        deliverBlock(m, &h, b);
+        if (err) break;
+    }
+    unlockLab();
+    return NULL;
+}
+
+static void destroyTimeData(Handle *h)
+{
+    TimeDataHandle *m = (TimeDataHandle *)h;
+    m->stop = 1;
+    pthread_cond_broadcast(&sweepWake);
+    if (!pthread_equal(m->thread, pthread_self())) {
+        int depth = releaseLab();
+        pthread_join(m->thread, NULL);
+        retakeLab(depth);
+    } else {
+        pthread_detach(m->thread);
+    }
+    releaseFft(m);
+    while (m->head) {
+        QueuedBlock *b = m->head;
+        m->head = b->next;
+        free(b);
+    }
+}
+
+static int requestTimeData(void **measHandle, void *sensorHandle, const TimeDataParms *parms, TimeDataCallback callback)
+{
+    SensorHandle *c = NULL;
+    lockLab();
+    *measHandle = NULL;
+    int err = sensorOf(sensorHandle, &c);
+    if (!err && (parms->sampleRate <= 0 || parms->dataType < DATA_COMPLEX16 || parms->dataType > DATA_REAL_INT16
+                 || (parms->dataType == DATA_REAL_INT16 && parms->audioParms.sampleRate <= 0)))
+        err = SAL_ERR_PARAMETER;
+    if (!err) err = salLockResource(sensorHandle, RES_FFT);
+    if (!err) {
+        TimeDataHandle *m = newHandle(H_TIMEDATA, sizeof(TimeDataHandle));
+        m->h.owner = &c->h;
+        m->h.destroy = destroyTimeData;
+        m->connection = c;
+        m->parms = *parms;
+        m->callback = callback;
+        m->lockedFft = 1;
+        pthread_create(&m->thread, NULL, runTimeData, m);
+        *measHandle = m;
+    }
+    unlockLab();
+    return err;
+}
+
+EXPORT int salRequestTimeData2(void **measHandle, void *sensorHandle, const TimeDataParms *parms, TimeDataCallback callback)
+{
+    TimeDataParms p = { 0 };
+    memcpy(&p, parms, offsetof(TimeDataParms, flowControl));
+    return requestTimeData(measHandle, sensorHandle, &p, callback);
+}
+
+EXPORT int salRequestTimeData3(void **measHandle, void *sensorHandle, const TimeDataParms *parms, TimeDataCallback callback)
+{
+    return requestTimeData(measHandle, sensorHandle, parms, callback);
+}
+
+EXPORT int salGetTimeData(void *measHandle, TimeData *header, void *data, uint32_t dataBytes)
+{
+    lockLab();
+    TimeDataHandle *m = (TimeDataHandle *)lookup(measHandle, H_TIMEDATA);
+    int err = !m ? SAL_ERR_INVALID_HANDLE : !m->head ? SAL_ERR_NO_DATA_AVAILABLE
+              : (uint64_t)m->head->header.numSamples * bytesPerSample(m->head->header.dataType) > dataBytes ? SAL_ERR_BUFFER_TOO_SMALL : SAL_ERR_NONE;
+    memset(header, 0, sizeof *header);
+    if (!err) {
+        QueuedBlock *b = m->head;
+        *header = b->header;
+        memcpy(data, b->data, (size_t)b->header.numSamples * bytesPerSample(b->header.dataType));
+        m->head = b->next;
+        if (!m->head) m->tail = NULL;
+        m->queued--;
+        free(b);
+    }
+    unlockLab();
+    return err;
+}
+
+/* ---- IQ streams ---- */
+typedef struct {
+    uint32_t numSamples; double sampleRate, centerFrequency, attenuation; int preamp, antenna, iqMode, dataType;
+    double maxBufferSeconds; int maxBufferAction;
+} IqParameters;
+typedef struct { int id; } IqArg;
+typedef struct {
+    void *userWorkspace; uint32_t sequenceNumber, numSamples; int dataType; double scaleToVolts;
+    uint32_t timestampSec, timestampNsec, stateEventIndicator; void *pSamples;
+} IqDataHeader;
+typedef int (*IqCallback)(IqDataHeader *header);
+
+typedef struct {
+    Handle h;
+    SensorHandle *connection;
+    IqCallback callback;
+    void *userWorkspace;
+    IqParameters parms;
+    void *data;                     /* the time data request, owned by the stream, that feeds it once it starts */
+} IqStreamHandle;
+
+static int streamBlock(TimeData *h, void *samples)
+{
+    IqStreamHandle *st = h->userWorkspace;
+    IqDataHeader d = { st->userWorkspace, h->sequenceNumber, h->numSamples, h->dataType, h->scaleToVolts,
+                       h->timestampSeconds, h->timestampNSeconds, h->stateEventIndicator, samples };
+    return st->callback ? st->callback(&d) : 0;
+}
+
+EXPORT int salIqOpenDataStream(void **streamHandle, void *sensorHandle, int protocol, IqCallback callback, void *userWorkspace)
+{
+    SensorHandle *c = NULL;
+    lockLab();
+    *streamHandle = NULL;
+    int err = sensorOf(sensorHandle, &c);
+    if (!err && protocol != 0) err = SAL_ERR_PARAMETER;
+    if (!err) {
+        IqStreamHandle *st = newHandle(H_IQSTREAM, sizeof(IqStreamHandle));
+        st->h.owner = &c->h;
+        st->connection = c;
+        st->callback = callback;
+        st->userWorkspace = userWorkspace;
+        *streamHandle = st;
+    }
+    unlockLab();
+    return err;
+}
+
+EXPORT int salIqSetParameters(void *streamHandle, const IqParameters *parms)
+{
+    lockLab();
+    IqStreamHandle *st = (IqStreamHandle *)lookup(streamHandle, H_IQSTREAM);
+    int err = !st ? SAL_ERR_INVALID_HANDLE : parms->sampleRate <= 0 || parms->dataType == DATA_REAL_INT16 ? SAL_ERR_PARAMETER : SAL_ERR_NONE;
+    if (!err) st->parms = *parms;
+    unlockLab();
+    return err;
+}
+
+/* Streams blocks of IQ from the sensor until the stream is closed or numSamples (0: without end) is reached. */
+EXPORT int salIqStart(void *streamHandle, const IqArg *arg)
+{
+    (void)arg;
+    void *meas = NULL;
+    lockLab();
+    IqStreamHandle *st = (IqStreamHandle *)lookup(streamHandle, H_IQSTREAM);
+    int err = !st ? SAL_ERR_INVALID_HANDLE : st->parms.sampleRate <= 0 || st->data ? SAL_ERR_PARAMETER : SAL_ERR_NONE;
+    if (!err) {
+        Sensor *s = st->connection->sensor;
+        TunerParms t = { st->parms.centerFrequency, s->tuner.sampleRate, st->parms.attenuation, 0, st->parms.antenna, st->parms.preamp };
+        s->tuner = effectiveTuner(s, t);
+        TimeDataParms p = { st, st->parms.centerFrequency, st->parms.sampleRate, 0, 0, 4096, st->parms.numSamples, st->parms.dataType };
+        err = requestTimeData(&meas, st->connection, &p, streamBlock);
+        st->data = meas;
+        if (meas) ((Handle *)meas)->owner = &st->h;
+    }
+    unlockLab();
+    return err;
+}
+
+EXPORT int salIqCloseDataStream(void *streamHandle)
+{
+    return lookup(streamHandle, H_IQSTREAM) ? salClose(streamHandle) : SAL_ERR_INVALID_HANDLE;
+}
+
+/* ---- FFT timestamp refinement ---- */
+typedef struct {
+    uint32_t timestampSec, timestampNSec, numSamples, edgeSelect;
+    double centerFrequency, sampleRate, triggerLevel, lowSignalTime, retrySpan;
+} FftTimestampParam;
+typedef struct { uint32_t timestampSec, timestampNSec; int edgeDetected; double peak; uint32_t firstPoint, lastPoint; } FftTimestampResult;
+#define EDGE_RISING 0x40
+#define EDGE_FALLING 0x80
+
+/* Searches the signal within retrySpan of the given time for the edge asked for (either when none is
+ * selected) after lowSignalTime below the level, and refines the timestamp to it; the points over the
+ * level are those of numSamples samples from the refined time. */
+EXPORT int salRefineFftTimestamp(void *sensorHandle, const FftTimestampParam *p, FftTimestampResult *r)
+{
+    SensorHandle *c = NULL;
+    lockLab();
+    int err = sensorOf(sensorHandle, &c);
+    memset(r, 0, sizeof *r);
+    if (!err && (p->sampleRate <= 0 || p->numSamples == 0)) err = SAL_ERR_PARAMETER;
+    if (!err) {
+        const Sensor *s = c->sensor;
+        Location at;
+        salGetAbsoluteLocation(&s->location, &at);
+        double t0 = p->timestampSec + p->timestampNSec / 1e9, from = t0 - p->retrySpan, t = t0;
+        int slope = p->edgeSelect & EDGE_RISING ? SLOPE_RISING : p->edgeSelect & EDGE_FALLING ? SLOPE_FALLING : SLOPE_EITHER, fired;
+        for (double edge; (edge = findEdge(s, &at, p->centerFrequency, p->sampleRate, from, t0 + p->retrySpan - from, p->triggerLevel, slope, &fired)) >= 0; from = edge + 0.25) {
+            if (fired == SLOPE_RISING && ifLevel(s, &at, p->centerFrequency, p->sampleRate, edge - p->lowSignalTime) >= p->triggerLevel) continue;
+            t = edge;
+            r->edgeDetected = 1;
+            break;
+        }
+        r->timestampSec = (uint32_t)floor(t);
+        r->timestampNSec = (uint32_t)llround((t - floor(t)) * 1e9) % 1000000000u;
+        r->peak = -1000;
+        for (uint32_t k = 0, over = 0; k < p->numSamples; k++) {
+            double level = ifLevel(s, &at, p->centerFrequency, p->sampleRate, t + k / p->sampleRate);
+            r->peak = fmax(r->peak, level);
+            if (level >= p->triggerLevel) {
+                if (!over++) r->firstPoint = k;
+                r->lastPoint = k;
+            }
+        }
+    }
     unlockLab();
     return err;
 }
