@@ -433,7 +433,6 @@ namespace EvsaTia
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi)]
         public struct SensorEvent
         {
-            public int eventType;
             public int eventValue;
             [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 256)]
             public string message;

@@ -40,7 +40,7 @@ typedef struct { int type; uint32_t sessionId; } LockInfo;
 typedef struct { double centerFrequency, sampleRate, attenuation, mixerLevel; int antenna, preamp; } TunerParms;
 typedef struct { double startFreq, stopFreq; int antenna, preamp; double attenuation, mixerLevel; } AntennaAuto;
 typedef struct { double minFrequency, maxFrequency; int fftMaxBlocksize; uint32_t rfFifoBytes; int hasDmaHardware; } SensorCapabilities;
-typedef struct { int eventType, eventValue; char message[256]; } SensorEvent;
+typedef struct { int eventValue; char message[256]; } SensorEvent;   /* a BIT result: the failed tests' mask */
 typedef void (*EventCallback)(SensorEvent *event, void *workspace);
 
 enum { ANT_TESTSIGNAL, ANT_1, ANT_2, ANT_AUTO };
@@ -957,7 +957,6 @@ EXPORT int salRegisterEventHandler(void *sensorHandle, EventCallback handler, vo
 /* ---- diagnostics (src/EvsaTiaDiagLib.cs) ---- */
 enum { BIT_LAST = 8, BIT_FORCE_FAIL_ON = 1715004, BIT_FORCE_FAIL_OFF };
 static const char *bitNames[BIT_LAST] = { "ShortConfidence", "LongConfidence", "Beep", "Pci", "SdramShort", "SdramLong", "SignalPath", "LoUnlock" };
-enum { EVENT_BIT_RESULT = 1 };
 
 static void queueErrorMessage(Sensor *s, const char *text)
 {
@@ -981,7 +980,7 @@ static void *runBit(void *arg)
     lockLab();
     if (lookup(run.connection, H_SENSOR)) {
         Sensor *s = run.connection->sensor;
-        SensorEvent event = { EVENT_BIT_RESULT, 0, "" };
+        SensorEvent event = { 0, "" };
         size_t used = 0;
         for (int t = 0; t < BIT_LAST; t++) {
             if (!((run.mask >> t) & 1)) continue;
