@@ -23,6 +23,7 @@
 #endif
 
 #define EXPORT __attribute__((visibility("default")))
+#define MAX_SENSOR_RATE 28e6           /* the widest span a sensor samples */
 
 enum {
     SAL_ERR_NONE = 0, SAL_ERR_INVALID_HANDLE = -2, SAL_ERR_PARAMETER = -3, SAL_ERR_BUFFER_TOO_SMALL = -4,
@@ -207,7 +208,7 @@ static void loadLab(void)
             s->variance = labNumber(line, "variance", 3e-15);
             s->offset = labNumber(line, "offset", 2e-8);
             s->tuner.centerFrequency = 100e6;
-            s->tuner.sampleRate = 28e6;
+            s->tuner.sampleRate = MAX_SENSOR_RATE;
             s->tuner.antenna = ANT_1;
             s->timeSyncMode = s->model->gps ? 1 : 2;
             s->ieeeDomain = 0;
@@ -814,7 +815,7 @@ static void readAttribute(const SensorHandle *c, int a, double *v, char *str, si
     case 1: copyString(str, size, s->host); break;
     case 2: *v = s->model->minFreq; break;
     case 3: *v = s->model->maxFreq; break;
-    case 4: case 63: *v = 28e6; break;
+    case 4: case 63: *v = MAX_SENSOR_RATE; break;
     case 5: *v = s->model->fftMax; break;
     case 6: *v = s->model->fifo; break;
     case 7: copyString(str, size, s->model->name); break;
@@ -1673,7 +1674,6 @@ enum { OVERLAP_ON, OVERLAP_OFF };
 enum { FLAG_LAST_SEGMENT = 0x1, FLAG_MISSING_DATA = 0x2, FLAG_OUT_OF_RANGE = 0x80, FLAG_CPU_ALARM = 0x20000 };
 enum { SWEEP_WAITING, SWEEP_RUNNING, SWEEP_DONE, SWEEP_STOPPED };
 #define NO_DATA_TRANSFER 0xffu      /* the low bits of noDataTransfer ask for no result; the others are segment options */
-#define MAX_SENSOR_RATE 28e6
 #define HANN_ENBW 1.5
 
 typedef struct Queued { struct Queued *next; SegmentData header; double queuedAt; float data[]; } Queued;
@@ -1727,13 +1727,19 @@ static double segmentSeconds(const Sweep *w, const FrequencySegment *seg)
     return d;
 }
 
-static void discardOldest(Sweep *w)
+static Queued *dequeue(Sweep *w)
 {
     Queued *q = w->head;
     w->head = q->next;
     if (!w->head) w->tail = NULL;
     w->queued--;
     w->queuedBytes -= q->header.numPoints * 4;
+    return q;
+}
+
+static void discardOldest(Sweep *w)
+{
+    Queued *q = dequeue(w);
     w->discards++;
     w->discardBytes += q->header.numPoints * 4;
     free(q);
@@ -1820,18 +1826,24 @@ static void startSweepThread(Sweep *w, uint64_t startNs)
     pthread_create(&w->thread, NULL, runSweep, w);
 }
 
-/* Stops a sweep's thread; no callback comes after this returns. */
+/* Stops a measurement's thread, letting go of the salLock while it ends; no callback comes after this
+ * returns. A thread that stops itself (from its own callback) is left to end on its own. */
+static void stopThread(pthread_t thread, int *stop)
+{
+    *stop = 1;
+    pthread_cond_broadcast(&sweepWake);
+    if (!pthread_equal(thread, pthread_self())) {
+        int depth = releaseLab();
+        pthread_join(thread, NULL);
+        retakeLab(depth);
+    } else {
+        pthread_detach(thread);
+    }
+}
+
 static void stopSweep(Sweep *w)
 {
-    w->stop = 1;
-    pthread_cond_broadcast(&sweepWake);
-    if (w->started && !pthread_equal(w->thread, pthread_self())) {
-        int depth = releaseLab();
-        pthread_join(w->thread, NULL);
-        retakeLab(depth);
-    } else if (w->started) {
-        pthread_detach(w->thread);
-    }
+    if (w->started) stopThread(w->thread, &w->stop);
     while (w->head) discardOldest(w);
     free(w->segments);
 }
@@ -1897,15 +1909,10 @@ EXPORT int salGetSegmentData(void *measHandle, SegmentData *header, float *data,
     int err = !m ? SAL_ERR_INVALID_HANDLE : !m->sweep.head ? SAL_ERR_NO_DATA_AVAILABLE : SAL_ERR_NONE;
     memset(header, 0, sizeof *header);
     if (!err) {
-        Sweep *w = &m->sweep;
-        Queued *q = w->head;
+        Queued *q = dequeue(&m->sweep);
         *header = q->header;
         memcpy(data, q->data, sizeof(float) * (q->header.numPoints < dataSize ? q->header.numPoints : dataSize));
-        w->head = q->next;
-        if (!w->head) w->tail = NULL;
-        w->queued--;
-        w->queuedBytes -= q->header.numPoints * 4;
-        w->deliveredBytes += q->header.numPoints * 4;
+        m->sweep.deliveredBytes += q->header.numPoints * 4;
         free(q);
     }
     unlockLab();
@@ -2129,18 +2136,12 @@ static void iqSample(const Sensor *s, const Location *at, double cf, double span
     }
 }
 
-/* The level in dBm of the signal model at a time, as an IF magnitude trigger sees it (noise floor aside). */
-static double ifLevel(const Sensor *s, const Location *at, double cf, double span, double t)
-{
-    return signalLevel(s, at, cf, span, t);
-}
-
 /* The first edge after `from` (seconds) where the level crosses `level` with the slope asked for, within
  * `limit` seconds; the signal model changes only on half seconds. Returns the edge time, or -1. */
 static double findEdge(const Sensor *s, const Location *at, double cf, double span, double from, double limit, double level, int slope, int *fired)
 {
     for (double t = ceil(from * 2) / 2; t <= from + limit; t += 0.5) {
-        double before = ifLevel(s, at, cf, span, t - 1e-4), after = ifLevel(s, at, cf, span, t + 1e-4);
+        double before = signalLevel(s, at, cf, span, t - 1e-4), after = signalLevel(s, at, cf, span, t + 1e-4);
         int rising = before < level && after >= level, falling = before >= level && after < level;
         if ((rising && slope != SLOPE_FALLING) || (falling && slope != SLOPE_RISING)) {
             *fired = rising ? SLOPE_RISING : SLOPE_FALLING;
@@ -2265,15 +2266,7 @@ static void *runTimeData(void *arg)
 static void destroyTimeData(Handle *h)
 {
     TimeDataHandle *m = (TimeDataHandle *)h;
-    m->stop = 1;
-    pthread_cond_broadcast(&sweepWake);
-    if (!pthread_equal(m->thread, pthread_self())) {
-        int depth = releaseLab();
-        pthread_join(m->thread, NULL);
-        retakeLab(depth);
-    } else {
-        pthread_detach(m->thread);
-    }
+    stopThread(m->thread, &m->stop);
     releaseFft(m);
     while (m->head) {
         QueuedBlock *b = m->head;
@@ -2449,7 +2442,7 @@ EXPORT int salRefineFftTimestamp(void *sensorHandle, const FftTimestampParam *p,
         double t0 = p->timestampSec + p->timestampNSec / 1e9, from = t0 - p->retrySpan, t = t0;
         int slope = p->edgeSelect & EDGE_RISING ? SLOPE_RISING : p->edgeSelect & EDGE_FALLING ? SLOPE_FALLING : SLOPE_EITHER, fired;
         for (double edge; (edge = findEdge(s, &at, p->centerFrequency, p->sampleRate, from, t0 + p->retrySpan - from, p->triggerLevel, slope, &fired)) >= 0; from = edge + 0.25) {
-            if (fired == SLOPE_RISING && ifLevel(s, &at, p->centerFrequency, p->sampleRate, edge - p->lowSignalTime) >= p->triggerLevel) continue;
+            if (fired == SLOPE_RISING && signalLevel(s, &at, p->centerFrequency, p->sampleRate, edge - p->lowSignalTime) >= p->triggerLevel) continue;
             t = edge;
             r->edgeDetected = 1;
             break;
@@ -2458,7 +2451,7 @@ EXPORT int salRefineFftTimestamp(void *sensorHandle, const FftTimestampParam *p,
         r->timestampNSec = (uint32_t)llround((t - floor(t)) * 1e9) % 1000000000u;
         r->peak = -1000;
         for (uint32_t k = 0, over = 0; k < p->numSamples; k++) {
-            double level = ifLevel(s, &at, p->centerFrequency, p->sampleRate, t + k / p->sampleRate);
+            double level = signalLevel(s, &at, p->centerFrequency, p->sampleRate, t + k / p->sampleRate);
             r->peak = fmax(r->peak, level);
             if (level >= p->triggerLevel) {
                 if (!over++) r->firstPoint = k;
