@@ -2173,14 +2173,15 @@ static void releaseFft(TimeDataHandle *m)
     m->lockedFft = 0;
 }
 
-/* Fills one block: IQ in the data type asked for, or FM/AM audio that the sensor demodulates. */
-static double fillBlock(TimeDataHandle *m, const Location *at, uint64_t startNs, double rate, uint32_t n, void *out, uint32_t *seed)
+/* Fills one block from startSeconds on: IQ in the data type asked for, or FM/AM audio that the sensor
+ * demodulates. */
+static double fillBlock(TimeDataHandle *m, const Location *at, double startSeconds, double rate, uint32_t n, void *out, uint32_t *seed)
 {
     const TimeDataParms *p = &m->parms;
     const Sensor *s = m->connection->sensor;
     double scale = p->dataType == DATA_COMPLEX_FLOAT32 ? 1.0 : FULL_SCALE_VOLTS / (p->dataType == DATA_COMPLEX32 ? 2147483647.0 : 32767.0);
     for (uint32_t k = 0; k < n; k++) {
-        double t = startNs / 1e9 + k / rate, i, q;
+        double t = startSeconds + k / rate, i, q;
         iqSample(s, at, p->centerFrequency, p->sampleRate, s->tuner.antenna, t, seed, &i, &q);
         if (p->dataType == DATA_REAL_INT16) {
             double i2, q2, a;
@@ -2241,7 +2242,7 @@ static void *runTimeData(void *arg)
             waitUntil(&m->stop, timeout > 0 ? (uint64_t)((now + timeout) * 1e9) : UINT64_MAX);
             err = SAL_ERR_TIMEOUT;
         } else {
-            start = (uint64_t)llround((edge + p->ifTrigParms.triggerHoldoff) * 1e9);
+            start = (uint64_t)(edge * 2) * 500000000u + (uint64_t)llround(p->ifTrigParms.triggerHoldoff * 1e9);
         }
     }
     uint32_t transfer = p->numTransferSamples ? p->numTransferSamples : 4096;
@@ -2253,7 +2254,8 @@ static void *runTimeData(void *arg)
         QueuedBlock *b = malloc(sizeof *b + (size_t)n * bytesPerSample(p->dataType) + 1);
         TimeData h = { &m->connection->h, m, p->userWorkspace, sequence++, n, p->dataType, 0, p->centerFrequency, rate,
                        (uint32_t)(at0 / 1000000000u), (uint32_t)(at0 % 1000000000u), slope, 0, err };
-        h.scaleToVolts = fillBlock(m, &at, at0, rate, n, b->data, &seed);
+        /* the signal model repeats every 1000 s: counting from the last such mark keeps sample times exact */
+        h.scaleToVolts = fillBlock(m, &at, start % 1000000000000u / 1e9 + done / rate, rate, n, b->data, &seed);
         done += n;
         if (err || (p->numSamples && done >= p->numSamples)) h.stateEventIndicator |= STATE_LAST_BLOCK;
         deliverBlock(m, &h, b);
@@ -2439,7 +2441,9 @@ EXPORT int salRefineFftTimestamp(void *sensorHandle, const FftTimestampParam *p,
         const Sensor *s = c->sensor;
         Location at;
         salGetAbsoluteLocation(&s->location, &at);
-        double t0 = p->timestampSec + p->timestampNSec / 1e9, from = t0 - p->retrySpan, t = t0;
+        /* the signal model repeats every second: times count from a whole second before the span searched */
+        uint32_t base = p->timestampSec - (uint32_t)ceil(fmax(p->retrySpan, 0));
+        double t0 = p->timestampSec - base + p->timestampNSec / 1e9, from = t0 - p->retrySpan, t = t0;
         int slope = p->edgeSelect & EDGE_RISING ? SLOPE_RISING : p->edgeSelect & EDGE_FALLING ? SLOPE_FALLING : SLOPE_EITHER, fired;
         for (double edge; (edge = findEdge(s, &at, p->centerFrequency, p->sampleRate, from, t0 + p->retrySpan - from, p->triggerLevel, slope, &fired)) >= 0; from = edge + 0.25) {
             if (fired == SLOPE_RISING && signalLevel(s, &at, p->centerFrequency, p->sampleRate, edge - p->lowSignalTime) >= p->triggerLevel) continue;
@@ -2447,7 +2451,7 @@ EXPORT int salRefineFftTimestamp(void *sensorHandle, const FftTimestampParam *p,
             r->edgeDetected = 1;
             break;
         }
-        r->timestampSec = (uint32_t)floor(t);
+        r->timestampSec = base + (uint32_t)floor(t);
         r->timestampNSec = (uint32_t)llround((t - floor(t)) * 1e9) % 1000000000u;
         r->peak = -1000;
         for (uint32_t k = 0, over = 0; k < p->numSamples; k++) {
