@@ -1564,9 +1564,9 @@ namespace RalmeNia
 			if (stopMeasurment || stopTest)
 			{
 				userWorkspace = dataHeader.userWorkspace;
-				waitHandle.Set();
 				sumElapsed /= (callbackCount - 1);
 				sumOverhead /= (callbackCount - 1);
+				waitHandle.Set();
 				Console.WriteLine("meanElapsed: " + sumElapsed.ToString("f6") + " meanOverhead: " + sumOverhead.ToString("f6"));
 			}
 

@@ -233,7 +233,7 @@ namespace RalmeNia
             waitHandle.WaitOne(waitTimeout);
 
             // validate
-            Assert.AreNotEqual(0, callbackCount);
+            Assert.AreNotEqual(0u, callbackCount);
             Assert.AreEqual(userWorkspaceIn, userWorkspaceIn);
             Assert.IsTrue(maxMag > 0);
             Console.WriteLine("Max mag: " + maxMag); 
@@ -484,7 +484,7 @@ namespace RalmeNia
             waitHandle.WaitOne(waitTimeout);
 
             // validate
-            Assert.AreNotEqual(0, callbackCount);
+            Assert.AreNotEqual(0u, callbackCount);
             Assert.AreEqual(userWorkspaceIn, userWorkspaceIn);
             Console.WriteLine("Max mag: " + maxMag); 
             Assert.IsTrue(maxMag > 0);
@@ -502,7 +502,7 @@ namespace RalmeNia
             waitHandle.WaitOne(waitTimeout);
 
             // validate
-            Assert.AreNotEqual(0, callbackCount);
+            Assert.AreNotEqual(0u, callbackCount);
             Assert.AreEqual(userWorkspaceIn, userWorkspaceIn);
             Console.WriteLine("Max mag: " + maxMag); 
             Assert.IsTrue(maxMag > 0);
@@ -567,7 +567,7 @@ namespace RalmeNia
             waitHandle.WaitOne(waitTimeout);
 
             // validate
-            Assert.AreNotEqual(0, callbackCount);
+            Assert.AreNotEqual(0u, callbackCount);
             Assert.AreEqual(userWorkspaceIn, userWorkspaceIn);
             Console.WriteLine("Max mag: " + maxMag);
             Assert.IsTrue(maxMag > 0);
@@ -585,7 +585,7 @@ namespace RalmeNia
             waitHandle.WaitOne(waitTimeout);
 
             // validate
-            Assert.AreNotEqual(0, callbackCount);
+            Assert.AreNotEqual(0u, callbackCount);
             Assert.AreEqual(userWorkspaceIn, userWorkspaceIn);
             Console.WriteLine("Max mag: " + maxMag);
             Assert.IsTrue(maxMag > 0);
@@ -670,7 +670,7 @@ namespace RalmeNia
             waitHandle.WaitOne(waitTimeout);
 
             // validate
-            Assert.AreNotEqual(0, callbackCount);
+            Assert.AreNotEqual(0u, callbackCount);
             Assert.AreEqual(userWorkspaceIn, userWorkspaceIn);
 
 
@@ -823,7 +823,7 @@ namespace RalmeNia
             }
 
             // validate
-            Assert.AreNotEqual(0, callbackCount);
+            Assert.AreNotEqual(0u, callbackCount);
 
             TimeInfo endTime;
             err = salGetSensorTime(sensorHandle, out endTime);
@@ -930,7 +930,7 @@ namespace RalmeNia
             waitHandle.WaitOne(waitTimeout);
 
             // validate
-            Assert.AreNotEqual(0, callbackCount);
+            Assert.AreNotEqual(0u, callbackCount);
             Assert.AreEqual(userWorkspaceIn, userWorkspaceIn);
 
 
@@ -1052,7 +1052,7 @@ namespace RalmeNia
             waitHandle.WaitOne(waitTimeout);
 
             // validate
-            Assert.AreNotEqual(0, callbackCount);
+            Assert.AreNotEqual(0u, callbackCount);
             Assert.AreEqual(userWorkspaceIn, userWorkspaceIn);
 
 
@@ -1199,7 +1199,7 @@ namespace RalmeNia
             waitHandle.WaitOne(waitTimeout);
 
             // validate
-            Assert.AreNotEqual(0, callbackCount);
+            Assert.AreNotEqual(0u, callbackCount);
             Assert.AreEqual(userWorkspaceIn, userWorkspaceIn);
 
             Console.WriteLine("done");
@@ -1315,7 +1315,7 @@ namespace RalmeNia
 
             // validate
             Assert.AreEqual(waitChunk, chunk);
-            Assert.AreEqual(0, callbackCount);
+            Assert.AreEqual(0u, callbackCount);
             if (chunk > 0)
             {
                 Assert.AreEqual(userWorkspaceIn, timeData.userWorkspace);
@@ -1388,7 +1388,7 @@ namespace RalmeNia
             waitHandle.WaitOne(waitTimeout);
 
             // validate
-            Assert.AreNotEqual(0, callbackCount);
+            Assert.AreNotEqual(0u, callbackCount);
             Assert.AreEqual(userWorkspaceIn, userWorkspaceIn);
             Console.WriteLine("Max mag: " + maxMag); 
             Assert.IsTrue(maxMag > 0);
@@ -1479,7 +1479,7 @@ namespace RalmeNia
             waitHandle.WaitOne(waitTimeout);
 
             // validate
-            Assert.AreNotEqual(0, callbackCount);
+            Assert.AreNotEqual(0u, callbackCount);
             Assert.AreEqual(userWorkspaceIn, userWorkspaceIn);
             Console.WriteLine("Max mag: " + maxMag); 
             Assert.IsTrue(maxMag > 0);
@@ -1574,7 +1574,7 @@ namespace RalmeNia
             waitHandle.WaitOne(waitTimeout);
 
             // validate
-            Assert.AreNotEqual(0, callbackCount);
+            Assert.AreNotEqual(0u, callbackCount);
             Assert.AreEqual(userWorkspaceIn, userWorkspaceIn);
             Console.WriteLine("Max mag: " + maxMag);
             Assert.IsTrue(maxMag > 0);
@@ -1688,7 +1688,7 @@ namespace RalmeNia
             Assert.AreEqual(Lock.salLock_none, fftResLock.type);                // Subsequent to salClose() the resource should be unlocked.
 
             // Validate callback counts
-            Assert.AreNotEqual(0, callbackCount);   // Successful callback
+            Assert.AreNotEqual(0u, callbackCount);   // Successful callback
             Assert.AreEqual(userWorkspaceIn, userWorkspaceIn);
         }
 
