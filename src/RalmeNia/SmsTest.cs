@@ -128,6 +128,13 @@ namespace RalmeNia
 		}
 
         [TestMethod]
+        public void smsTimeStringMilliseconds()
+        {
+            TimeSpan ts;
+            Assert.AreEqual("1970-01-01 00:00:00.005", TestUtilities.GetTimeString(0, 5000000, out ts));
+        }
+
+        [TestMethod]
         public void smsAddSensor5()
         {
             uint count;

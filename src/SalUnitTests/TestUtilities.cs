@@ -50,7 +50,7 @@ public class TestUtilities
   {
     DateTime dt = new DateTime(1970, 1, 1).AddSeconds(seconds + (double)nanoSeconds / 1000000000);
     span = DateTime.UtcNow - dt;
-    string validHostTimeAsString = dt.ToString("u").Replace("Z", "") + "." + dt.Millisecond.ToString();
+    string validHostTimeAsString = dt.ToString("u").Replace("Z", "") + "." + dt.Millisecond.ToString("D3");
     return validHostTimeAsString;
   }
 }
