@@ -1314,14 +1314,14 @@ static double distanceMeters(double lat1, double lon1, double lat2, double lon2)
 }
 
 /* Received power in dBm of the emitters inside [freq - span/2, freq + span/2] at a location; the noise
- * floor of the model when none is there. A pulsed emitter is on in the first half of each second. */
+ * floor of the model when none is there. A pulsed emitter is on in the first half of each pulse period. */
 static double signalLevel(const Sensor *s, const Location *at, double freq, double span, double timeSeconds)
 {
     double milliwatts = pow(10.0, s->model->noise / 10.0);
     for (unsigned i = 0; i < numEmitters; i++) {
         const Emitter *e = &emitters[i];
         if (fabs(e->freq - freq) > (span + e->bw) / 2) continue;
-        if (e->pulse && fmod(timeSeconds, 1.0) >= 0.5) continue;
+        if (e->pulse && fmod(timeSeconds, e->pulse) >= e->pulse / 2.0) continue;
         double d = fmax(distanceMeters(e->latitude, e->longitude, at->latitude, at->longitude), 1.0);
         double pathLoss = 20 * log10(d) + 20 * log10(e->freq) - 147.55;
         milliwatts += pow(10.0, (e->power - pathLoss) / 10.0);
@@ -2101,6 +2101,8 @@ enum { SLOPE_RISING = 1, SLOPE_FALLING, SLOPE_EITHER };
 enum { STATE_LAST_BLOCK = 0x1, STATE_SAMPLE_LOSS = 0x2 };
 #define FULL_SCALE_VOLTS 1.0
 #define MAX_QUEUED_BLOCKS 64
+/* the IF magnitude detector confirms a falling edge after 10 of its 20 kHz samples below the level */
+#define FALLING_EDGE_NS 500000u
 
 static unsigned bytesPerSample(int dataType)
 {
@@ -2127,7 +2129,7 @@ static void iqSample(const Sensor *s, const Location *at, double cf, double span
     }
     for (unsigned k = 0; k < numEmitters; k++) {
         const Emitter *e = &emitters[k];
-        if (fabs(e->freq - cf) > (span + e->bw) / 2 || (e->pulse && fmod(t, 1.0) >= 0.5)) continue;
+        if (fabs(e->freq - cf) > (span + e->bw) / 2 || (e->pulse && fmod(t, e->pulse) >= e->pulse / 2.0)) continue;
         double d = fmax(distanceMeters(e->latitude, e->longitude, at->latitude, at->longitude), 1.0);
         double volts = sqrt(2 * pow(10.0, (e->power - 20 * log10(d) - 20 * log10(e->freq) + 147.55) / 10.0) / 1000.0 * 50.0);
         double phase = 2 * M_PI * fmod((e->freq - cf) * fmod(t, 1000.0), 1.0);
@@ -2242,7 +2244,8 @@ static void *runTimeData(void *arg)
             waitUntil(&m->stop, timeout > 0 ? (uint64_t)((now + timeout) * 1e9) : UINT64_MAX);
             err = SAL_ERR_TIMEOUT;
         } else {
-            start = (uint64_t)(edge * 2) * 500000000u + (uint64_t)llround(p->ifTrigParms.triggerHoldoff * 1e9);
+            start = (uint64_t)(edge * 2) * 500000000u + (slope == SLOPE_FALLING ? FALLING_EDGE_NS : 0)
+                    + (uint64_t)llround(p->ifTrigParms.triggerHoldoff * 1e9);
         }
     }
     uint32_t transfer = p->numTransferSamples ? p->numTransferSamples : 4096;
@@ -2441,8 +2444,8 @@ EXPORT int salRefineFftTimestamp(void *sensorHandle, const FftTimestampParam *p,
         const Sensor *s = c->sensor;
         Location at;
         salGetAbsoluteLocation(&s->location, &at);
-        /* the signal model repeats every second: times count from a whole second before the span searched */
-        uint32_t base = p->timestampSec - (uint32_t)ceil(fmax(p->retrySpan, 0));
+        /* the signal model repeats every two seconds: times count from an even second before the span searched */
+        uint32_t base = (p->timestampSec - (uint32_t)ceil(fmax(p->retrySpan, 0))) & ~1u;
         double t0 = p->timestampSec - base + p->timestampNSec / 1e9, from = t0 - p->retrySpan, t = t0;
         int slope = p->edgeSelect & EDGE_RISING ? SLOPE_RISING : p->edgeSelect & EDGE_FALLING ? SLOPE_FALLING : SLOPE_EITHER, fired;
         for (double edge; (edge = findEdge(s, &at, p->centerFrequency, p->sampleRate, from, t0 + p->retrySpan - from, p->triggerLevel, slope, &fired)) >= 0; from = edge + 0.25) {

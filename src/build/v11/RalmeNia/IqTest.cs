@@ -234,7 +234,7 @@ namespace RalmeNia
 
             // validate
             Assert.AreNotEqual(0u, callbackCount);
-            Assert.AreEqual(userWorkspaceIn, userWorkspaceIn);
+            Assert.AreEqual(userWorkspaceIn, userWorkspace);
             Assert.IsTrue(maxMag > 0);
             Console.WriteLine("Max mag: " + maxMag); 
 
@@ -485,7 +485,7 @@ namespace RalmeNia
 
             // validate
             Assert.AreNotEqual(0u, callbackCount);
-            Assert.AreEqual(userWorkspaceIn, userWorkspaceIn);
+            Assert.AreEqual(userWorkspaceIn, userWorkspace);
             Console.WriteLine("Max mag: " + maxMag); 
             Assert.IsTrue(maxMag > 0);
 
@@ -503,7 +503,7 @@ namespace RalmeNia
 
             // validate
             Assert.AreNotEqual(0u, callbackCount);
-            Assert.AreEqual(userWorkspaceIn, userWorkspaceIn);
+            Assert.AreEqual(userWorkspaceIn, userWorkspace);
             Console.WriteLine("Max mag: " + maxMag); 
             Assert.IsTrue(maxMag > 0);
 
@@ -568,7 +568,7 @@ namespace RalmeNia
 
             // validate
             Assert.AreNotEqual(0u, callbackCount);
-            Assert.AreEqual(userWorkspaceIn, userWorkspaceIn);
+            Assert.AreEqual(userWorkspaceIn, userWorkspace);
             Console.WriteLine("Max mag: " + maxMag);
             Assert.IsTrue(maxMag > 0);
 
@@ -586,7 +586,7 @@ namespace RalmeNia
 
             // validate
             Assert.AreNotEqual(0u, callbackCount);
-            Assert.AreEqual(userWorkspaceIn, userWorkspaceIn);
+            Assert.AreEqual(userWorkspaceIn, userWorkspace);
             Console.WriteLine("Max mag: " + maxMag);
             Assert.IsTrue(maxMag > 0);
 
@@ -671,7 +671,7 @@ namespace RalmeNia
 
             // validate
             Assert.AreNotEqual(0u, callbackCount);
-            Assert.AreEqual(userWorkspaceIn, userWorkspaceIn);
+            Assert.AreEqual(userWorkspaceIn, userWorkspace);
 
 
             TimeInfo endTime;
@@ -787,6 +787,11 @@ namespace RalmeNia
                     callbackCount++;
                     callbackBytesTotal += (timeData.numSamples * timeData.BytesPerSample);
                     numTries = 0;
+                    if (callbackCount == 1)
+                    {
+                        firstMeasTime.set(timeData.timestampSeconds, timeData.timestampNSeconds, 0);
+                    }
+                    lastMeasTime.set(timeData.timestampSeconds, timeData.timestampNSeconds, 0);
                     if (callbackCount == 1 || (callbackCount % 1000) == 0 || timeData.IsLastBlock || timeData.error != SalError.SAL_ERR_NONE)
                     {
                         double timestamp = timeData.timestampNSeconds / 1e+09;
@@ -931,7 +936,7 @@ namespace RalmeNia
 
             // validate
             Assert.AreNotEqual(0u, callbackCount);
-            Assert.AreEqual(userWorkspaceIn, userWorkspaceIn);
+            Assert.AreEqual(userWorkspaceIn, userWorkspace);
 
 
             TimeInfo endTime;
@@ -1053,7 +1058,7 @@ namespace RalmeNia
 
             // validate
             Assert.AreNotEqual(0u, callbackCount);
-            Assert.AreEqual(userWorkspaceIn, userWorkspaceIn);
+            Assert.AreEqual(userWorkspaceIn, userWorkspace);
 
 
             TimeInfo endTime;
@@ -1180,6 +1185,7 @@ namespace RalmeNia
             param.triggerTimeSecs = (curMeasTime.timestampSeconds - 18);
             param.triggerTimeNSecs = curMeasTime.timestampNSeconds + 0;
 
+            callbackCount = 0;
             callbackBytes = 0;
             callbackBytesTotal = 0;
             callbackBytesThreshold = 2000000;
@@ -1200,7 +1206,7 @@ namespace RalmeNia
 
             // validate
             Assert.AreNotEqual(0u, callbackCount);
-            Assert.AreEqual(userWorkspaceIn, userWorkspaceIn);
+            Assert.AreEqual(userWorkspaceIn, userWorkspace);
 
             Console.WriteLine("done");
         }
@@ -1389,7 +1395,7 @@ namespace RalmeNia
 
             // validate
             Assert.AreNotEqual(0u, callbackCount);
-            Assert.AreEqual(userWorkspaceIn, userWorkspaceIn);
+            Assert.AreEqual(userWorkspaceIn, userWorkspace);
             Console.WriteLine("Max mag: " + maxMag); 
             Assert.IsTrue(maxMag > 0);
 
@@ -1480,7 +1486,7 @@ namespace RalmeNia
 
             // validate
             Assert.AreNotEqual(0u, callbackCount);
-            Assert.AreEqual(userWorkspaceIn, userWorkspaceIn);
+            Assert.AreEqual(userWorkspaceIn, userWorkspace);
             Console.WriteLine("Max mag: " + maxMag); 
             Assert.IsTrue(maxMag > 0);
 
@@ -1501,7 +1507,7 @@ namespace RalmeNia
                 deltaFromPps = firstTS.timestampNSeconds / 1e+09;
             }
 
-            double falling_trigEdgeDuration = 0.5; // Assumes 10 samples for the falling edge to be found
+            double falling_trigEdgeDuration = 0.5e-3; // Assumes 10 samples for the falling edge to be found
                                                    // i.e. 10 / 20e+03 = 0.5ms
             double delta = deltaFromPps - param.ifTrigParms.triggerHoldoff - falling_trigEdgeDuration;
 
@@ -1575,7 +1581,7 @@ namespace RalmeNia
 
             // validate
             Assert.AreNotEqual(0u, callbackCount);
-            Assert.AreEqual(userWorkspaceIn, userWorkspaceIn);
+            Assert.AreEqual(userWorkspaceIn, userWorkspace);
             Console.WriteLine("Max mag: " + maxMag);
             Assert.IsTrue(maxMag > 0);
 
@@ -1596,7 +1602,7 @@ namespace RalmeNia
                 deltaFromPps = firstTS.timestampNSeconds / 1e+09;
             }
 
-            double falling_trigEdgeDuration = 0.5; // Assumes 10 samples for the falling edge to be found
+            double falling_trigEdgeDuration = 0.5e-3; // Assumes 10 samples for the falling edge to be found
                                                    // i.e. 10 / 20e+03 = 0.5ms
             double delta = deltaFromPps - param.ifTrigParms.triggerHoldoff;
             if (triggerSlope == TriggerSlope.FALLING)
@@ -1689,7 +1695,7 @@ namespace RalmeNia
 
             // Validate callback counts
             Assert.AreNotEqual(0u, callbackCount);   // Successful callback
-            Assert.AreEqual(userWorkspaceIn, userWorkspaceIn);
+            Assert.AreEqual(userWorkspaceIn, userWorkspace);
         }
 
         [TestMethod()]
