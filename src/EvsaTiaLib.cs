@@ -842,7 +842,7 @@ namespace EvsaTia
         /// </summary>
         private static void KeepCallback(IntPtr handle, Delegate callback)
         {
-            if (callback == null)
+            if (callback == null || handle == IntPtr.Zero)
             {
                 return;
             }

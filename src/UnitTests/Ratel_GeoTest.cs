@@ -224,6 +224,7 @@ namespace RalmeNia
 			Assert.AreEqual(locationResults.resultQuality, recalcLocationResults.resultQuality);
 
 			measId = locationResults.measurementId;
+			EvsaTiaLib.salClose(locationHandle);
 
 			// set north and south bounds to 0.0
 			resultParms.region.north = 0.0;
@@ -359,6 +360,7 @@ namespace RalmeNia
 			Assert.AreEqual(locationResults.resultQuality, recalcLocationResults.resultQuality);
 
 			measId = locationResults.measurementId;
+			EvsaTiaLib.salClose(locationHandle);
 
 			// set north and south bounds to 0.0
 			resultParms.region.north = 0.0;
@@ -462,7 +464,7 @@ namespace RalmeNia
 			foreach(EvsaTiaLib.GeoSensorSetup sensor in sensorTable)
 			{
 				int strLen = firstTimeseriesInfo.triggerSource.IndexOf(sensor.sensorName);
-				if (strLen > 0)
+				if (strLen >= 0)
 				{
 					sensorTable[triggerSensor].disableTrigger = 1;
 					break;

@@ -315,6 +315,7 @@ namespace RalmeNia
                 Assert.AreEqual(EvsaTiaLib.SalError.SAL_ERR_NONE, err);
             } while (!String.Equals(sensorStatus.name, sensorName));
             flagBit = sensorStatus.timeSyncAlarms;
+            EvsaTiaLib.salCloseSensorList(sensorListHandle);
         }
 
         [TestMethod]

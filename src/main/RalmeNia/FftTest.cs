@@ -141,10 +141,10 @@ namespace RalmeNia
 
 			cpuThresholdAlarmBit = (int)(dataHeader.sweepFlags & 0x00020000) >> 17;
 			freqOutOfBoundsBit = (int)(dataHeader.sweepFlags & 0x00000080) >> 7;
+			userWorkspace = dataHeader.userWorkspace;
 
 			if (stopMeasurment || stopTest)
 			{
-				userWorkspace = dataHeader.userWorkspace;
 				waitHandle.Set();
 				sumElapsed /= callbackCount;
 				sumOverhead /= callbackCount;
@@ -354,7 +354,7 @@ namespace RalmeNia
 
 			// check wait handle timedout
 			Assert.IsTrue(parms.numSegments <= callbackCount);
-			Assert.AreEqual(parms.userWorkspace, userWorkspace);
+			Assert.AreEqual(parms.userWorkspace, this.userWorkspace);
 		}
 
 		/// <summary>
@@ -423,7 +423,7 @@ namespace RalmeNia
 
 			// check wait handle timedout
 			Assert.IsTrue(parms.numSegments <= callbackCount);
-			Assert.AreEqual(parms.userWorkspace, userWorkspace);
+			Assert.AreEqual(parms.userWorkspace, this.userWorkspace);
 		}
 
 		/// <summary>
@@ -509,7 +509,7 @@ namespace RalmeNia
 
 			// check wait handle timedout
 			Assert.IsTrue(parms.numSegments <= callbackCount);
-			Assert.AreEqual(parms.userWorkspace, userWorkspace);
+			Assert.AreEqual(parms.userWorkspace, this.userWorkspace);
 		}
 
 		/// <summary>
@@ -694,7 +694,7 @@ namespace RalmeNia
 					}
 				}
 			}
-			while (noGoodCount < parms.numSweeps * parms.numSegments && err != SalError.SAL_ERR_SENSOR_NOT_CONNECTED);
+			while (noGoodCount < parms.numSweeps * parms.numSegments && err != SalError.SAL_ERR_SENSOR_NOT_CONNECTED && loopCount < 1000);
 			// check wait handle timedout
 			Assert.IsTrue((parms.numSweeps * parms.numSegments) <= noGoodCount);
 			Assert.AreEqual(parms.userWorkspace, userWorkspace);
@@ -762,7 +762,7 @@ namespace RalmeNia
 
 			// check wait handle timedout
 			Assert.IsTrue(parms.numSegments <= callbackCount);
-			Assert.AreEqual(parms.userWorkspace, userWorkspace);
+			Assert.AreEqual(parms.userWorkspace, this.userWorkspace);
 		}
 
 		private static void OnTimedEvent(Object source, ElapsedEventArgs e)
@@ -873,10 +873,10 @@ namespace RalmeNia
 
 				cpuThresholdAlarmBit = (int)(dataRecord.sweepFlags & 0x00020000) >> 17;
 				freqOutOfBoundsBit = (int)(dataRecord.sweepFlags & 0x00000080) >> 7;
+				userWorkspace = dataRecord.userWorkspace;
 
 				if (stopMeasurment || stopTest)
 				{
-					userWorkspace = dataRecord.userWorkspace;
 					waitHandle.Set();
 					sumElapsed /= callbackCount;
 					sumOverhead /= callbackCount;
@@ -953,19 +953,20 @@ namespace RalmeNia
 			err = salStartSweep2(out measHandle, sensorHandle, ref parms, ref segs, ref flowControl, dataCallback);
 			Assert.AreEqual(SalError.SAL_ERR_NONE, err);
 
-			timer.Interval = 1;
-			timer.Enabled = true;
 			fftTestObject = this;
 			fftData = new float[16384];
 			sentFlush = false;
+			timer.Interval = 1;
+			timer.Enabled = true;
 			int waitTime = 10;
 			Console.WriteLine("Waiting: " + waitTime + " sensorHandle: " + sensorHandle+" measHandle: "+measHandle);
 			TimeSpan t = new TimeSpan(0, 0, waitTime);
 			waitHandle.WaitOne(t);
 			timer.Enabled = false;
+			timer.Dispose();
 			// check wait handle timedout
 			Assert.IsTrue(parms.numSegments <= callbackCount);
-			Assert.AreEqual(parms.userWorkspace, userWorkspace);
+			Assert.AreEqual(parms.userWorkspace, this.userWorkspace);
 		}
 
 		/// <summary>
@@ -1040,7 +1041,7 @@ namespace RalmeNia
 
 			// check wait handle timedout
 			Assert.IsTrue(parms.numSegments <= callbackCount);
-			Assert.AreEqual(parms.userWorkspace, userWorkspace);
+			Assert.AreEqual(parms.userWorkspace, this.userWorkspace);
 		}
 
 		/// <summary>
@@ -1104,7 +1105,7 @@ namespace RalmeNia
 
 			// check
 			Assert.AreEqual((int)parms.numSegments, (int)callbackCount);
-			Assert.AreEqual(parms.userWorkspace, userWorkspace);
+			Assert.AreEqual(parms.userWorkspace, this.userWorkspace);
 		}
 
 		/// <summary>
@@ -1169,7 +1170,7 @@ namespace RalmeNia
 			// check
 			Assert.AreEqual((int)parms.numSegments, (int)callbackCount);
 			Assert.IsTrue(freqOutOfBoundsBit == 0);
-			Assert.AreEqual(parms.userWorkspace, userWorkspace);
+			Assert.AreEqual(parms.userWorkspace, this.userWorkspace);
 		}
 
 		/// <summary>
@@ -1233,7 +1234,7 @@ namespace RalmeNia
 
 			// check
 			Assert.AreEqual((int)parms.numSegments, (int)callbackCount);
-			Assert.AreEqual(parms.userWorkspace, userWorkspace);
+			Assert.AreEqual(parms.userWorkspace, this.userWorkspace);
 		}
 
 		/// <summary>
@@ -1314,7 +1315,7 @@ namespace RalmeNia
 			Console.WriteLine("numSweepsExpected: " + numSweepsExpected + " callbackCount: " + callbackCount);
 			Assert.IsTrue(numSweepsExpected <= callbackCount);
 			Assert.IsTrue(freqOutOfBoundsBit == 0);
-			Assert.AreEqual(parms.userWorkspace, userWorkspace);
+			Assert.AreEqual(parms.userWorkspace, this.userWorkspace);
 		}
 
 		/// <summary>
@@ -1380,7 +1381,7 @@ namespace RalmeNia
 			// check wait handle timedout
 			Assert.IsTrue(parms.numSegments <= callbackCount);
 			Assert.IsTrue(freqOutOfBoundsBit == 1);
-			Assert.AreEqual(parms.userWorkspace, userWorkspace);
+			Assert.AreEqual(parms.userWorkspace, this.userWorkspace);
 		}
 
 		/// <summary>
@@ -1402,13 +1403,13 @@ namespace RalmeNia
 			Assert.AreEqual(SalError.SAL_ERR_NONE, err);
 			err = salGetSensorAttribute2(sensorHandle, SensorAttribute.ATTRIBUTE_CPU_ALARM_THRESHOLD, out cpuThreshold, 0);
 			Assert.AreEqual(SalError.SAL_ERR_NONE, err);
-			Assert.IsTrue((cpuThreshold - C_minCpuAlarmThreshold) < epsilon);
+			Assert.IsTrue(Math.Abs(cpuThreshold - C_minCpuAlarmThreshold) < epsilon);
 
 			err = salSetSensorAttribute(sensorHandle, SensorAttribute.ATTRIBUTE_CPU_ALARM_THRESHOLD, C_maxCpuAlarmThreshold);
 			Assert.AreEqual(SalError.SAL_ERR_NONE, err);
 			err = salGetSensorAttribute2(sensorHandle, SensorAttribute.ATTRIBUTE_CPU_ALARM_THRESHOLD, out cpuThreshold, 0);
 			Assert.AreEqual(SalError.SAL_ERR_NONE, err);
-			Assert.IsTrue((cpuThreshold - C_maxCpuAlarmThreshold) < epsilon);
+			Assert.IsTrue(Math.Abs(cpuThreshold - C_maxCpuAlarmThreshold) < epsilon);
 
 			SweepParms parms = new SweepParms();
 
@@ -1466,7 +1467,7 @@ namespace RalmeNia
 			Assert.AreEqual(SalError.SAL_ERR_NONE, err);
 			err = salGetSensorAttribute2(sensorHandle, SensorAttribute.ATTRIBUTE_CPU_ALARM_THRESHOLD, out cpuThreshold, 0);
 			Assert.AreEqual(SalError.SAL_ERR_NONE, err);
-			Assert.IsTrue((cpuThreshold - C_minCpuAlarmThreshold) < epsilon);
+			Assert.IsTrue(Math.Abs(cpuThreshold - C_minCpuAlarmThreshold) < epsilon);
 			waitHandle.WaitOne(t);
 
 			Assert.IsTrue(cpuThresholdAlarmBit == 1);
@@ -1476,7 +1477,7 @@ namespace RalmeNia
 			Assert.AreEqual(SalError.SAL_ERR_NONE, err);
 			err = salGetSensorAttribute2(sensorHandle, SensorAttribute.ATTRIBUTE_CPU_ALARM_THRESHOLD, out cpuThreshold, 0);
 			Assert.AreEqual(SalError.SAL_ERR_NONE, err);
-			Assert.IsTrue((cpuThreshold - C_maxCpuAlarmThreshold) < epsilon);
+			Assert.IsTrue(Math.Abs(cpuThreshold - C_maxCpuAlarmThreshold) < epsilon);
 
 			waitHandle.WaitOne(t);
 
@@ -1720,7 +1721,7 @@ namespace RalmeNia
 
 			// Check wait handle timedout
 			Assert.AreEqual(numSweepsExpected, callbackCount);
-			Assert.AreEqual(parms.userWorkspace, userWorkspace);
+			Assert.AreEqual(parms.userWorkspace, this.userWorkspace);
 			Assert.IsFalse(startFreqProblemFlag);
 			Assert.IsFalse(freqStepProblemFlag);
 
@@ -1802,7 +1803,7 @@ namespace RalmeNia
 
 			// check wait handle timedout
 			Assert.IsTrue(parms.numSegments <= callbackCount);
-			Assert.AreEqual(parms.userWorkspace, userWorkspace);
+			Assert.AreEqual(parms.userWorkspace, this.userWorkspace);
 		}
 
 
