@@ -314,7 +314,7 @@ namespace RalmeNia {
 
             Console.WriteLine("numSegmentsExpected: " + numSegmentsExpected + " callbackCount: " + callbackCount);
             Assert.IsTrue(numSegmentsExpected <= callbackCount);
-            Assert.AreEqual(sweepParms.userWorkspace, sweepParms.userWorkspace);
+            CollectionAssert.Contains(userWorkspaceArray, userWorkspace);
 
             //verify timestamps are reasonable  OK for max duration between
             //timestamps to be up to a 100 nsec
@@ -535,7 +535,7 @@ namespace RalmeNia {
 
             Console.WriteLine("numSegmentsExpected: " + numSegmentsExpected + " callbackCount: " + callbackCount);
             Assert.IsTrue(numSegmentsExpected <= callbackCount);
-            Assert.AreEqual(sweepParms.userWorkspace, sweepParms.userWorkspace);
+            CollectionAssert.Contains(userWorkspaceArray, userWorkspace);
 
             //verify timestamps are reasonable  OK for max duration between
             //timestamps to be up to a 100 nsec
@@ -758,7 +758,7 @@ namespace RalmeNia {
 
             Console.WriteLine("numSegmentsExpected: " + numSegmentsExpected + " callbackCount: " + callbackCount);
             Assert.IsTrue(numSegmentsExpected <= callbackCount);
-            Assert.AreEqual(sweepParms.userWorkspace, sweepParms.userWorkspace);
+            CollectionAssert.Contains(userWorkspaceArray, userWorkspace);
         }
 
         //test support for not using the TG as digitizer
@@ -923,7 +923,7 @@ namespace RalmeNia {
 
             Console.WriteLine("numSegmentsExpected: " + numSegmentsExpected + " callbackCount: " + callbackCount);
             Assert.IsTrue(numSegmentsExpected <= callbackCount);
-            Assert.AreEqual(sweepParms.userWorkspace, sweepParms.userWorkspace);
+            CollectionAssert.Contains(userWorkspaceArray, userWorkspace);
         }
 
         //test support for sync sweep with unequal segment times
@@ -1088,7 +1088,7 @@ namespace RalmeNia {
 
             Console.WriteLine("numSegmentsExpected: " + numSegmentsExpected + " callbackCount: " + callbackCount);
             Assert.IsTrue(numSegmentsExpected <= callbackCount);
-            Assert.AreEqual(sweepParms.userWorkspace, sweepParms.userWorkspace);
+            CollectionAssert.Contains(userWorkspaceArray, userWorkspace);
         }
     }
 }
