@@ -1104,7 +1104,7 @@ namespace RalmeNia
 			waitHandle.WaitOne(t);
 
 			// check
-			Assert.AreEqual((int)parms.numSegments, (int)callbackCount);
+			Assert.AreEqual(parms.numSegments, callbackCount);
 			Assert.AreEqual(parms.userWorkspace, this.userWorkspace);
 		}
 
@@ -1147,7 +1147,7 @@ namespace RalmeNia
 				segs[i].preamp = 0;
 				segs[i].numFftPoints = 1024;
 				segs[i].averageType = AverageType.Average_peak;
-				segs[i].numAverages = (uint)Math.Pow(2.0, (double)i);
+				segs[i].numAverages = (uint)Math.Pow(2.0, i);
 				segs[i].numPoints = (uint)(segs[i].numFftPoints / 1.4);
 				segs[i].firstPoint = (segs[i].numFftPoints - segs[i].numPoints) / 2;
 				segs[i].attenuation = 0;
@@ -1168,7 +1168,7 @@ namespace RalmeNia
 			waitHandle.WaitOne(t);
 
 			// check
-			Assert.AreEqual((int)parms.numSegments, (int)callbackCount);
+			Assert.AreEqual(parms.numSegments, callbackCount);
 			Assert.IsTrue(freqOutOfBoundsBit == 0);
 			Assert.AreEqual(parms.userWorkspace, this.userWorkspace);
 		}
@@ -1212,7 +1212,7 @@ namespace RalmeNia
 				segs[i].preamp = 0;
 				segs[i].numFftPoints = 1024;
 				segs[i].averageType = AverageType.Average_peak;
-				segs[i].numAverages = (uint)Math.Pow(2.0, (double)i);
+				segs[i].numAverages = (uint)Math.Pow(2.0, i);
 				segs[i].numPoints = (uint)(segs[i].numFftPoints / 1.4);
 				segs[i].firstPoint = (segs[i].numFftPoints - segs[i].numPoints) / 2;
 				segs[i].attenuation = 0;
@@ -1233,7 +1233,7 @@ namespace RalmeNia
 			waitHandle.WaitOne(t);
 
 			// check
-			Assert.AreEqual((int)parms.numSegments, (int)callbackCount);
+			Assert.AreEqual(parms.numSegments, callbackCount);
 			Assert.AreEqual(parms.userWorkspace, this.userWorkspace);
 		}
 

@@ -27,14 +27,14 @@ namespace RalmeNia
 
         // Use ClassInitialize to run code before running the first test in the class
         [ClassInitialize]
-        public static new void IqClassInitialize(TestContext testContext)
+        public static void IqClassInitialize(TestContext testContext)
         {
             BaseClassInitialize(testContext);
         }
 
         //// Use ClassCleanup to run code after all tests in a class have run
         [ClassCleanup]
-        public static new void IqClassCleanup()
+        public static void IqClassCleanup()
         {
             BaseClassCleanup();
         }

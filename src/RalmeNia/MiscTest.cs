@@ -87,8 +87,8 @@ namespace RalmeNia
             err = salGetSensorTime(sensorHandle, out TimeInfo sensorTime);
             Assert.AreEqual(SalError.SAL_ERR_NONE, err);
 
-            long epochStart = (long)(sensorTime.timestampSeconds - 37u) * (long)10000000;
-            epochStart += (long)(sensorTime.timestampNSeconds / 100);
+            long epochStart = (long)(sensorTime.timestampSeconds - 37u) * 10000000;
+            epochStart += sensorTime.timestampNSeconds / 100;
             DateTime epoch = new DateTime(1970, 1, 1, new System.Globalization.GregorianCalendar());
             DateTime dateTime = new DateTime(epochStart + epoch.Ticks, DateTimeKind.Utc);
 

@@ -33,9 +33,6 @@ namespace RalmeNia
         [TestMethod]
         public void TestSalResourceLock()
         {
-            // Must have a base for every test
-            var baseTestInstance = new BaseTest();
-
             // Sensor must be connected for any tests to succeed
             err = EvsaTiaLib.salConnectSensor2(out sensorHandle, smsHandle, sensorName1, applicationName, 0);
             Assert.AreEqual(EvsaTiaLib.SalError.SAL_ERR_NONE, err);

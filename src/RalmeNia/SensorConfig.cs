@@ -255,7 +255,7 @@ namespace RalmeNia
 
             getSensorTimeSyncFlag(TestUtilities.sensorName1, smsHandle, out timeSyncFlagBit);
 
-            setAlarmThresholds(1e-14, 1e-07, (float)0.75);
+            setAlarmThresholds(1e-14, 1e-07, 0.75f);
 
             waitHandle.WaitOne(requestedTimePeriod);
             getSensorTimeSyncFlag(TestUtilities.sensorName1, smsHandle, out timeSyncFlagBit);
@@ -273,7 +273,7 @@ namespace RalmeNia
             getSensorTimeSyncFlag(TestUtilities.sensorName1, smsHandle, out timeSyncFlagBit);
             Assert.IsTrue(timeSyncFlagBit > 0);
 
-            setAlarmThresholds(1e-14, 1e-07, (float)0.75);
+            setAlarmThresholds(1e-14, 1e-07, 0.75f);
 
             waitHandle.WaitOne(requestedTimePeriod);
             getSensorTimeSyncFlag(TestUtilities.sensorName1, smsHandle, out timeSyncFlagBit);
@@ -291,7 +291,7 @@ namespace RalmeNia
             getSensorTimeSyncFlag(TestUtilities.sensorName1, smsHandle, out timeSyncFlagBit);
             Assert.IsTrue(timeSyncFlagBit > 0);
 
-            setAlarmThresholds(1e-14, 1e-07, (float)0.75);
+            setAlarmThresholds(1e-14, 1e-07, 0.75f);
 
             waitHandle.WaitOne(requestedTimePeriod);
             getSensorTimeSyncFlag(TestUtilities.sensorName1, smsHandle, out timeSyncFlagBit);
@@ -326,7 +326,7 @@ namespace RalmeNia
             Assert.AreEqual(EvsaTiaLib.SalError.SAL_ERR_NONE, err);
 
             // default values, regular
-            setAlarmThresholds(1e-14, 1e-07, (float)0.75);
+            setAlarmThresholds(1e-14, 1e-07, 0.75f);
         }
 
         [TestMethod]
@@ -339,7 +339,7 @@ namespace RalmeNia
             err = EvsaTiaLib.salConnectSensor2(out sensorHandle, smsHandle, TestUtilities.sensorName1, applicationName, 0);
             Assert.AreEqual(EvsaTiaLib.SalError.SAL_ERR_NONE, err);
 
-            setAlarmThresholds(1e-20, 1e-11, (float)0.15);
+            setAlarmThresholds(1e-20, 1e-11, 0.15f);
         }
 
         [TestMethod]
@@ -530,7 +530,7 @@ namespace RalmeNia
             EvsaTiaLib.TimeSync timeSyncOrig = (EvsaTiaLib.TimeSync)val;
 
             // if the sensor is running in GPS mode, then set it to IEEE1588 mode first so that it will reboot
-            if ((int)timeSync == (int)timeSyncOrig)
+            if (timeSync == timeSyncOrig)
             {
                 val = 2; // 1588 mode for APG sensors
                 err = EvsaTiaLib.salSetSensorAttribute(sensorHandle, attribute, val);

@@ -86,7 +86,6 @@ namespace RalmeNia
             {
 
                 SensorInfo info = new SensorInfo();
-                info = new SensorInfo();
 
                 err = salGetNextDiscoveredSensor(discoveryHandle, out info);
                 Assert.AreEqual(SalError.SAL_ERR_NONE, err);
@@ -355,7 +354,7 @@ namespace RalmeNia
             string testSensor = "sensor-a.example";
             testSensor = "sensor-b.example";
 
-            err = salConnectSensor2(out sensorHandle, IntPtr.Zero, testSensor, applicationName, (uint)0);
+            err = salConnectSensor2(out sensorHandle, IntPtr.Zero, testSensor, applicationName, 0);
             Assert.AreEqual(SalError.SAL_ERR_NONE, err);
 
         

@@ -213,7 +213,7 @@ namespace RalmeNia {
                 segArray[i].numFftPoints = 1024;
                 segArray[i].averageType = AverageType.Average_peak;
                 segArray[i].numAverages = 100;
-                segArray[i].numPoints = (UInt32)((Double)segArray[i].numFftPoints / 1.4);
+                segArray[i].numPoints = (UInt32)(segArray[i].numFftPoints / 1.4);
                 segArray[i].firstPoint = (segArray[i].numFftPoints - segArray[i].numPoints) / 2;
                 segArray[i].attenuation = 0;
                 segArray[i].centerFrequency = 20e6 + segBw / 2.0 + i * segBw;
@@ -434,7 +434,7 @@ namespace RalmeNia {
                 segArray[i].numFftPoints = 1024;
                 segArray[i].averageType = AverageType.Average_peak;
                 segArray[i].numAverages = 700;
-                segArray[i].numPoints = (UInt32)((Double)segArray[i].numFftPoints / 1.4);
+                segArray[i].numPoints = (UInt32)(segArray[i].numFftPoints / 1.4);
                 segArray[i].firstPoint = (segArray[i].numFftPoints - segArray[i].numPoints) / 2;
                 segArray[i].attenuation = 0;
                 segArray[i].centerFrequency = 20e6 + segBw / 2.0 + i * segBw;
@@ -660,7 +660,7 @@ namespace RalmeNia {
                 segArray[i].numFftPoints = 1024;
                 segArray[i].averageType = AverageType.Average_peak;
                 segArray[i].numAverages = 700;
-                segArray[i].numPoints = (UInt32)((Double)segArray[i].numFftPoints / 1.4);
+                segArray[i].numPoints = (UInt32)(segArray[i].numFftPoints / 1.4);
                 segArray[i].firstPoint = (segArray[i].numFftPoints - segArray[i].numPoints) / 2;
                 segArray[i].attenuation = 0;
                 segArray[i].centerFrequency = 20e6 + i * segBw ;
@@ -826,7 +826,7 @@ namespace RalmeNia {
                 segArray[i].numFftPoints = 1024;
                 segArray[i].averageType = AverageType.Average_peak;
                 segArray[i].numAverages = 700;
-                segArray[i].numPoints = (UInt32)((Double)segArray[i].numFftPoints / 1.4);
+                segArray[i].numPoints = (UInt32)(segArray[i].numFftPoints / 1.4);
                 segArray[i].firstPoint = (segArray[i].numFftPoints - segArray[i].numPoints) / 2;
                 segArray[i].attenuation = 0;
                 segArray[i].centerFrequency = 20e6 + i * segBw ;
@@ -991,7 +991,7 @@ namespace RalmeNia {
                 segArray[i].numFftPoints = 1024;
                 segArray[i].averageType = AverageType.Average_peak;
                 segArray[i].numAverages = 700;
-                segArray[i].numPoints = (UInt32)((Double)segArray[i].numFftPoints / 1.4);
+                segArray[i].numPoints = (UInt32)(segArray[i].numFftPoints / 1.4);
                 segArray[i].firstPoint = (segArray[i].numFftPoints - segArray[i].numPoints) / 2;
                 segArray[i].attenuation = 0;
                 segArray[i].centerFrequency = 20e6 + i * segBw ;

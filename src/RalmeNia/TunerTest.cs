@@ -55,8 +55,8 @@ namespace RalmeNia
       Random rnd = new Random();
       for (int idx = 0; idx < 10; ++idx)
       {
-        tp.centerFrequency = (double)rnd.Next() * 6.0E9 / (double)Int32.MaxValue + 2.0E7;
-        tp.centerFrequency = Math.Floor(tp.centerFrequency / (double)10) * (double)10;
+        tp.centerFrequency = rnd.Next() * 6.0E9 / Int32.MaxValue + 2.0E7;
+        tp.centerFrequency = Math.Floor(tp.centerFrequency / 10) * 10;
         tp.sampleRate = 14E6;
         tp.attenuation = 0.0;
         tp.mixerLevel = 0.0;

@@ -26,7 +26,7 @@ using System;
         public void Open(double sampleRate, int numSamplesPerBlock) {
             if (isOpen) Close();
             isOpen = false;
-            int numAudioBuffers = (int)Math.Ceiling(DEFAULT_LATENCY * sampleRate / (double)numSamplesPerBlock);
+            int numAudioBuffers = (int)Math.Ceiling(DEFAULT_LATENCY * sampleRate / numSamplesPerBlock);
             if (numAudioBuffers < MIN_NUM_AUDIO_BUFFERS) numAudioBuffers = MIN_NUM_AUDIO_BUFFERS;
             int error = EvsaTiaDemoLib.waveAudioOpen(sampleRate, numSamplesPerBlock, numAudioBuffers);
             isOpen = error == 0;
