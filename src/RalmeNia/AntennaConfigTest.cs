@@ -19,7 +19,7 @@ namespace RalmeNia
         /// </summary>
         /// <param name="testContext">test context</param>
         [ClassInitialize]
-        public static void MiscClassInitialize(TestContext testContext)
+        public static void AntennaConfigClassInitialize(TestContext testContext)
         {
             BaseClassInitialize(testContext);
         }
@@ -30,7 +30,7 @@ namespace RalmeNia
         /// the sal server if this class opens it.
         /// </summary>
         [ClassCleanup]
-        public static void MiscClassCleanup()
+        public static void AntennaConfigClassCleanup()
         {
             BaseClassCleanup();
         }

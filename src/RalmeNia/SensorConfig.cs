@@ -160,7 +160,7 @@ namespace RalmeNia
             Assert.AreEqual(EvsaTiaLib.SalError.SAL_ERR_NONE, err);
             Assert.AreNotEqual("", str);
 
-            for (int i = 0; i < 67; ++i)
+            for (int i = 0; i < EvsaTiaLib.SensorAttributeTypes.Length; ++i)
             {
                 attribute = (EvsaTiaLib.SensorAttribute)i;
                 EvsaTiaLib.SensorAttributeType attributeType = EvsaTiaLib.SensorAttributeTypes[i];
@@ -532,7 +532,7 @@ namespace RalmeNia
             // if the sensor is running in GPS mode, then set it to IEEE1588 mode first so that it will reboot
             if (timeSync == timeSyncOrig)
             {
-                val = 2; // 1588 mode for APG sensors
+                val = (int)EvsaTiaLib.TimeSync.TimeSync_ieee1588; // 1588 mode for APG sensors
                 err = EvsaTiaLib.salSetSensorAttribute(sensorHandle, attribute, val);
                 Assert.AreEqual(EvsaTiaLib.SalError.SAL_ERR_NONE, err);
 

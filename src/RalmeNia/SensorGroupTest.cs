@@ -18,11 +18,11 @@ namespace RalmeNia
         //
         // Use ClassInitialize to run code before running the first test in the class
         [ClassInitialize()]
-        public static void IqClassInitialize(TestContext testContext) { BaseClassInitialize(testContext); }
+        public static void SensorGroupClassInitialize(TestContext testContext) { BaseClassInitialize(testContext); }
 
         // Use ClassCleanup to run code after all tests in a class have run
         [ClassCleanup()]
-        public static void IqClassCleanup() { BaseClassCleanup(); }
+        public static void SensorGroupClassCleanup() { BaseClassCleanup(); }
         #endregion
 
 
