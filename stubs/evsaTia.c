@@ -1313,15 +1313,21 @@ static double distanceMeters(double lat1, double lon1, double lat2, double lon2)
     return sqrt(north * north + east * east);
 }
 
-/* Received power in dBm of the emitters inside [freq - span/2, freq + span/2] at a location; the noise
- * floor of the model when none is there. A pulsed emitter is on in the first half of each pulse period. */
+/* An emitter is silent outside [freq - span/2, freq + span/2], and a pulsed one also in the second half
+ * of each pulse period. */
+static int emitterSilent(const Emitter *e, double freq, double span, double timeSeconds)
+{
+    return fabs(e->freq - freq) > (span + e->bw) / 2 || (e->pulse && fmod(timeSeconds, e->pulse) >= e->pulse / 2.0);
+}
+
+/* Received power in dBm of the emitters that are not silent at a location; the noise floor of the model
+ * when none is there. */
 static double signalLevel(const Sensor *s, const Location *at, double freq, double span, double timeSeconds)
 {
     double milliwatts = pow(10.0, s->model->noise / 10.0);
     for (unsigned i = 0; i < numEmitters; i++) {
         const Emitter *e = &emitters[i];
-        if (fabs(e->freq - freq) > (span + e->bw) / 2) continue;
-        if (e->pulse && fmod(timeSeconds, e->pulse) >= e->pulse / 2.0) continue;
+        if (emitterSilent(e, freq, span, timeSeconds)) continue;
         double d = fmax(distanceMeters(e->latitude, e->longitude, at->latitude, at->longitude), 1.0);
         double pathLoss = 20 * log10(d) + 20 * log10(e->freq) - 147.55;
         milliwatts += pow(10.0, (e->power - pathLoss) / 10.0);
@@ -2129,7 +2135,7 @@ static void iqSample(const Sensor *s, const Location *at, double cf, double span
     }
     for (unsigned k = 0; k < numEmitters; k++) {
         const Emitter *e = &emitters[k];
-        if (fabs(e->freq - cf) > (span + e->bw) / 2 || (e->pulse && fmod(t, e->pulse) >= e->pulse / 2.0)) continue;
+        if (emitterSilent(e, cf, span, t)) continue;
         double d = fmax(distanceMeters(e->latitude, e->longitude, at->latitude, at->longitude), 1.0);
         double volts = sqrt(2 * pow(10.0, (e->power - 20 * log10(d) - 20 * log10(e->freq) + 147.55) / 10.0) / 1000.0 * 50.0);
         double phase = 2 * M_PI * fmod((e->freq - cf) * fmod(t, 1000.0), 1.0);
